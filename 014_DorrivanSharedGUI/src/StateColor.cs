@@ -1,0 +1,74 @@
+/*
+ * Holds a device program state with background and foreground brushes and a blinking flag, ready
+ * for binding.
+ */
+using System.Windows;
+using System.Windows.Media;
+using Dorrivan.FtpServer.Account;
+
+namespace Dorrivan.SharedGUI
+{
+    public class StateColor : VmBase
+    {
+        private EDeviceProgramState _state;
+        public EDeviceProgramState State
+        {
+            get
+            {
+                return _state;
+            }
+
+            set
+            {
+                _state = value;
+                NotifyChanged(m => State);
+            }
+        }
+
+        private Brush _bgColor;
+        public Brush BgColor
+        {
+            get
+            {
+                return _bgColor;
+            }
+
+            set
+            {
+                _bgColor = value;
+                NotifyChanged(m => BgColor);
+            }
+        }
+
+        private Brush _fgColor;
+        public Brush FgColor
+        {
+            get
+            {
+                return _fgColor;
+            }
+
+            // FgColor and Blinking raise no change notification, so a bound view sees a new value
+            // only when it reads the property again.
+            set
+            {
+                _fgColor = value;
+            }
+        }
+
+        private bool _blinking;
+        public bool Blinking
+        {
+            get
+            {
+                return _blinking;
+            }
+
+            set
+            {
+                _blinking = value;
+            }
+        }
+
+    }
+}
