@@ -14,7 +14,7 @@ using System.Reflection;
 using System.IO;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Dorrivan.FtpServer.Account;
+using static Dorrivan.FtpServer.Account;
 using SRefFtpServer = Dorrivan.SharedGUI.SRefFtpServer;
 using DorrivanTools = Dorrivan.Tools.Common;
 using System.Windows;
@@ -45,7 +45,7 @@ namespace Dorrivan.SharedGUI
                 XmlDocument cfg = LoadConfigDocument(pathGuiCfg);
                 // When the file cannot be loaded, LoadConfigDocument returns null, so a missing
                 // file or a missing node ends in the catch block.
-                XmlNode menu = cfg.SelectSingleNode("//" + "wcfIpAddrFtpServer");
+                XmlNode menu = cfg.SelectSingleNode("//" + "add[@key='wcfIpAddrFtpServer']");
                 string ipAddr = menu.Attributes["value"].Value;
 
                 if (ipAddr.Contains(":"))

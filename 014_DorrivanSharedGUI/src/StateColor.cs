@@ -4,7 +4,7 @@
  */
 using System.Windows;
 using System.Windows.Media;
-using Dorrivan.FtpServer.Account;
+using static Dorrivan.FtpServer.Account;
 
 namespace Dorrivan.SharedGUI
 {
