@@ -6,20 +6,20 @@
  */
 namespace Dorrivan.FtpGUI
 {
-    using Microsoft.WindowsAPICodePack.Shell;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
 
     using Dorrivan.FtpServer;
     using Dorrivan.SharedGUI;
     using Dorrivan.Services.CommonInterfaces;
     using Dorrivan.Tools.Files;
     using Dorrivan.Services.LoggingService;
-    using Dorrivan.Services.ConfigService;
     
-    using AccessRights = Dorrivan.AccessRightsLibrary.AccessRights;
+    using AccessRights = Dorrivan.AccessRightsLib.AccessRightsFactory;
     using Dorrivan.Tools;
     using Dorrivan.Tools.Common;
-    using Dorrivan.AutoUpdateLib;
-    using Dorrivan.MultiLanguageLib.Wpf;
+    using Dorrivan.MultiLanguage.WPF;
     using System.Windows.Controls;
     using System.Windows;
     using Dorrivan.Wpf;
@@ -43,22 +43,31 @@ namespace Dorrivan.FtpGUI
     /// <summary>
     /// Main program logic
     /// </summary>
-    public partial class MainViewModel : DorrivanModelBase
+    public partial class MainViewModel
     {
-        #region Enums
+        #region Fields
         /// <summary>
-        /// Main functions (tab index)
+        /// Display name of each editable property in the current language (key: property name).
         /// </summary>
-        public enum EMainFunctions
+        private readonly Dictionary<string, string> _dislayPropertyNameTable = new Dictionary<string, string>();
+        #endregion Fields
+        #region Properties
+        /// <summary>
+        /// Names of the public properties that have a public setter.
+        /// </summary>
+        private IEnumerable<string> _editablePropNames
         {
-            /// <summary>
-            /// Each value equals a tab index, so Server selects the first tab and Settings the
-            /// second.
-            /// </summary>
-            Server=0,
-            Settings=1
+            get { return PropertyProperties.Values.Where(p => p.GetSetMethod() != null).Select(p => p.Name); }
         }
-        #endregion Enums
+
+        /// <summary>
+        /// The public instance properties of the view model by name.
+        /// </summary>
+        private Dictionary<string, PropertyInfo> PropertyProperties
+        {
+            get { return GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.First()); }
+        }
+        #endregion Properties
         #region Methods
 
         /// <summary>

@@ -23,7 +23,7 @@ using Common = Dorrivan.Tools.Common.Common;
 namespace Dorrivan.FtpGUI
 {
   [System.ServiceModel.CallbackBehavior(ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-  public class MainViewModel : AppMainViewmodel, IServerServiceContractCallback, IDataErrorInfo, ILogContent
+  public partial class MainViewModel : AppMainViewmodel, IServerServiceContractCallback, IDataErrorInfo, ILogContent
   {
     #region Private Felder
 
@@ -558,8 +558,8 @@ namespace Dorrivan.FtpGUI
         {
           if (!WcfServiceAvailable) return "-";
 
-          string verTree;
-          _serviceContractFtpServer.GetSysInfo(out verTree);
+          string verTree = null;
+          _serviceContractFtpServer.GetSysInfo(ref verTree);
           return verTree;
         }
         catch (Exception ex)
@@ -659,7 +659,7 @@ namespace Dorrivan.FtpGUI
       {
         try
         {
-          return _serverAppType.HasValue && _serverAppType.Value == EServerAppType.Gui && WcfLocalIpAddrIsUsed;
+          return _serverAppType.HasValue && _serverAppType.Value == EServerAppType.WinApp && WcfLocalIpAddrIsUsed;
         }
         catch (Exception ex)
         {
@@ -675,10 +675,10 @@ namespace Dorrivan.FtpGUI
       {
         try
         {
-          string error;
-          bool? bAdmin = WinOS.IsAnAdministrator(out error);
+          string error = null;
+          bool? bAdmin = WinOS.IsAnAdministrator(ref error);
           if (bAdmin == null || bAdmin == false) return false;
-          return _serverAppType.HasValue && _serverAppType.Value == EServerAppType.Service && _winServiceController.IsServiceExist() && WcfLocalIpAddrIsUsed;
+          return _serverAppType.HasValue && _serverAppType.Value == EServerAppType.WinService && _winServiceController.IsServiceExist() && WcfLocalIpAddrIsUsed;
         }
         catch (Exception)
         {
@@ -750,7 +750,7 @@ namespace Dorrivan.FtpGUI
 
         List<VmAccount> accountList = new List<VmAccount>();
 
-        var idsNaccs = _server.GetAlleMoeglichenUserAccounts();
+        var idsNaccs = _server.GetAlleMoeglichenUserAccounts(null, null);
         if (idsNaccs == null) return 1;
 
         foreach (KeyValuePair<FtpServer.FtpSite, FtpServer.Account> item in idsNaccs)
@@ -775,9 +775,9 @@ namespace Dorrivan.FtpGUI
     {
       try
       {
-        FtpServer.FtpSite s;
+        FtpServer.FtpSite s = null;
 
-        return _server.GetFtpSite(ipAddr, port, out s) == 0 ? (bool?)true : null;
+        return _server.GetFtpSite(ipAddr, port, ref s) == 0 ? (bool?)true : null;
       }
       catch (Exception ex)
       {
@@ -992,7 +992,7 @@ namespace Dorrivan.FtpGUI
     {
       try
       {
-        int iRet = Init(EGuiAppType.FtpServer, App.AppDir, args != null && args.GetLength(0) > 0 ? args[0] : null, null);
+        int iRet = Init(EGuiAppType.FtpServerManagement, App.AppDir, args != null && args.GetLength(0) > 0 ? args[0] : null, null);
         if (iRet != 0) return iRet;
         _serverAppType = ReadCfgServerAppType();
 
@@ -1062,11 +1062,11 @@ namespace Dorrivan.FtpGUI
         assVersionGui = null;
         assVersionSrv = null;
 
-        assVersionGui = Common.GetAssemblyVersionInfo(EVersionInfo.Version);
+        assVersionGui = Common.GetEntryAssemblyVersionInfo();
 
         if (!WcfServiceAvailable) return 1;
 
-        if(_serviceContractFtpServer.GetSysInfo( out _assVersionSrv) == 0) assVersionSrv = _assVersionSrv;
+        if(_serviceContractFtpServer.GetSysInfo( ref _assVersionSrv) == 0) assVersionSrv = _assVersionSrv;
         NotifyChanged<string>(m => AssemblyVersionSrv);
 
         return 0;
@@ -1133,7 +1133,7 @@ namespace Dorrivan.FtpGUI
     {
       try
       {
-        _iWindow.ShutDownApplication();
+        _iWindow.ShutDownApplication(null);
 
         return 0;
       }
@@ -1155,7 +1155,7 @@ namespace Dorrivan.FtpGUI
         if (iRet == 0)
         {
           Dorrivan.FtpServer.Server vs = new Dorrivan.FtpServer.Server();
-          _serviceContractFtpServer.GetServerCfg(out vs);
+          _serviceContractFtpServer.GetServerCfg(ref vs);
           FtpServer = vs;
         }
         return iRet;
@@ -1176,7 +1176,7 @@ namespace Dorrivan.FtpGUI
         if (!WcfServiceAvailable) return null;
 
         Dorrivan.FtpServer.Server srv = new Dorrivan.FtpServer.Server();
-        int iRet = _serviceContractFtpServer.GetServerCfg(out srv);
+        int iRet = _serviceContractFtpServer.GetServerCfg(ref srv);
         if (iRet != 0) throw new Exception("_serviceContractClient.GetServerCfg() failed: " + iRet);
 
         return srv == null || srv.FtpSites == null ? false : srv.FtpSites.Where(o => o.IsRunning).Any();
@@ -1253,7 +1253,7 @@ namespace Dorrivan.FtpGUI
         if (iRet == 0)
         {
           Dorrivan.FtpServer.Server vs = new Dorrivan.FtpServer.Server();
-          _serviceContractFtpServer.GetServerCfg(out vs);
+          _serviceContractFtpServer.GetServerCfg(ref vs);
           FtpServer = vs;
         }
 
@@ -1295,7 +1295,7 @@ namespace Dorrivan.FtpGUI
       if (iRet == 0)
       {
         Dorrivan.FtpServer.Server vs = new Dorrivan.FtpServer.Server();
-        _serviceContractFtpServer.GetServerCfg(out vs);
+        _serviceContractFtpServer.GetServerCfg(ref vs);
         FtpServer = vs;
       }
 
@@ -1309,7 +1309,7 @@ namespace Dorrivan.FtpGUI
         if (!WcfServiceAvailable) return null;
 
         Dorrivan.FtpServer.FtpSite vs = new Dorrivan.FtpServer.FtpSite();
-        int iRet = _serviceContractFtpServer.GetFtpSite(idSite, out vs);
+        int iRet = _serviceContractFtpServer.GetFtpSite(idSite, ref vs);
         if (iRet != 0) throw new Exception("_serviceContractClient.GetFtpSite() failed: " + iRet);
 
         return vs.IsRunning;
@@ -1348,7 +1348,7 @@ namespace Dorrivan.FtpGUI
           return -2;
         }
 
-        return _serviceContractFtpServer.GetDirInfos(path, out dInfos);
+        return _serviceContractFtpServer.GetDirInfos(path, ref dInfos);
       }
       catch (Exception ex)
       {
@@ -1365,7 +1365,7 @@ namespace Dorrivan.FtpGUI
         if (_serviceContractFtpServer == null || (!ignoreWcfAvailability && !WcfServiceAvailable)) return -2;
 
         Dorrivan.FtpServer.Server srv = new Dorrivan.FtpServer.Server();
-        _serviceContractFtpServer.GetServerCfg( out srv);
+        _serviceContractFtpServer.GetServerCfg( ref srv);
 
         FtpServer = srv;
 
@@ -1414,7 +1414,7 @@ namespace Dorrivan.FtpGUI
         if (!WcfServiceAvailable) return null;
 
         FtpServer.FtpSite s = new FtpServer.FtpSite();
-        int iRet = _serviceContractFtpServer.GetFtpSite(siteId, out s);
+        int iRet = _serviceContractFtpServer.GetFtpSite(siteId, ref s);
         if (iRet != 0) throw new Exception("_serviceContractClient.GetFtpSite() failed: " + iRet);
 
         return s;
@@ -1476,7 +1476,7 @@ namespace Dorrivan.FtpGUI
         if (iRet == 0)
         {
           Dorrivan.FtpServer.Server vs = new Dorrivan.FtpServer.Server();
-          _serviceContractFtpServer.GetServerCfg(out vs);
+          _serviceContractFtpServer.GetServerCfg(ref vs);
           FtpServer = vs;
         }
 
@@ -2016,7 +2016,7 @@ namespace Dorrivan.FtpGUI
       int iRet = CheckServiceByCallFunction(_serviceContractFtpServer, 5);
       if (iRet != 0)
       {
-        if (_serverAppType == EServerAppType.Gui)
+        if (_serverAppType == EServerAppType.WinApp)
         {
           iRet = Common.IsProcessRunning("Dorrivan.FtpServerGui.exe", 3);
           CanStartFtpServer = iRet != 0;

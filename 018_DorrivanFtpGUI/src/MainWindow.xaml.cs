@@ -232,7 +232,7 @@ using System.Timers;
                 }
                 // Shows the closing notice for the remaining shutdown work; the returned value is
                 // not needed.
-                _ = PWait.Begin(this, App.MLProv.GetValue("Allgemein", "ProgrammWirdBeendet"));
+                PWait.Begin(this, App.MLProv.GetValue("Allgemein", "ProgrammWirdBeendet"));
             }
             catch (Exception ex)
             {

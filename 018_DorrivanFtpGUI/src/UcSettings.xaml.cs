@@ -19,6 +19,7 @@ namespace Dorrivan.FtpGUI
   using Dorrivan.FtpServer;
   using Dorrivan.Services.CommonInterfaces;
   using Dorrivan.Tools.Common;
+  using Common = Dorrivan.Tools.Common.Common;
 
   /// <summary>
   /// Interaction logic for UcSettings.xaml
@@ -122,7 +123,7 @@ namespace Dorrivan.FtpGUI
                 MessageBoxImage.Warning);
           }
 
-          _vmMain.SrvReadFtpServerDataAndCreateSiteVMs();
+          _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         }
       }
       catch (Exception)
@@ -153,7 +154,7 @@ namespace Dorrivan.FtpGUI
                 MessageBoxImage.Warning);
           }
 
-          _vmMain.SrvReadFtpServerDataAndCreateSiteVMs();
+          _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         }
       }
       catch (Exception)
@@ -290,7 +291,7 @@ namespace Dorrivan.FtpGUI
 
         // Reached after add, update, or the connected-user warning, so the grid is reloaded and
         // edit mode ends in every case that passes validation.
-        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs();
+        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         _vmSettings.AccountClone = null;
         _vmSettings.ModeUser = null;
       }
@@ -354,7 +355,7 @@ namespace Dorrivan.FtpGUI
         // The mode is cleared and the data re-read after add, update or the running-site warning
         // alike.
         _vmSettings.ModeFtpSite = null;
-        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs();
+        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
       }
       catch (Exception)
       {
@@ -400,7 +401,7 @@ namespace Dorrivan.FtpGUI
           WinOS.EWinOS winOsVersion = WinOS.GetOS(ref caption);
           string strHeader = App.MLProv.GetValue("Allgemein", "VerzeichnisAuswaehlen");
           string newFolder = null;
-          if (winOsVersion >= WinOS.EWinOS.Windows7)
+          if (winOsVersion >= WinOS.EWinOS.Win7)
           {
             Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog();
             dlg.IsFolderPicker = true;

@@ -142,10 +142,10 @@ namespace Dorrivan.FtpGUI
                     return null;
                 }
 
-                string serie;
+                string serie = null;
                 // The value comes from splitting the base directory with Account.SeparateDirParts;
                 // any non-zero result yields null.
-                int ret = Account.SeparateDirParts(this._account.BaseDirectory, out serie);
+                int ret = Account.SeparateDirParts(this._account.BaseDirectory, ref serie);
                 if (ret == 0)
                 {
                     return serie;

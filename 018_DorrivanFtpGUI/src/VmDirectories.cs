@@ -15,6 +15,7 @@ using Dorrivan.FtpGUI.ViewModels;
 using Dorrivan.Services.CommonInterfaces;
 using Dorrivan.SharedGUI;
 using Dorrivan.Tools.Common;
+using Common = Dorrivan.Tools.Common.Common;
 using Dorrivan.Wpf.Wpf;
 using ICommand = System.Windows.Input.ICommand;
 
@@ -147,7 +148,7 @@ namespace Dorrivan.FtpGUI
                     pathFull = string.Empty;
 
                 System.Collections.Generic.KeyValuePair<string, int?>[] ninfos = null;
-                int errCode = _vmMain.SrvLoadDirInfos(pathFull, out ninfos);
+                int errCode = _vmMain.SrvLoadDirInfos(pathFull, ref ninfos);
 
                 if (ninfos != null && ninfos.GetLength(0) > 0)
                 {

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Dorrivan.FtpServer;
 using Dorrivan.SharedGUI;
 using Dorrivan.Tools.Common;
+using Common = Dorrivan.Tools.Common.Common;
 using Dorrivan.Wpf.Wpf;
 using ICommand = System.Windows.Input.ICommand;
 
