@@ -119,7 +119,7 @@ namespace Dorrivan.C45LogAnalyzer
                             log.Program = pair[1].Trim();
                             LogWriter.LogTracer.WriteMessage("Programm: " + log.Program, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                             var bprogramm = false;
-                            log.IsRealProgram = ProgramTypeChecker.IsRealProgramTypeFromCheckSum(log.Checksum, false, ref bprogramm) && !isFromMaintenanceMode;
+                            log.IsRealProgram = ProgramTypeChecker.IsRealProgramTypeFromCheckSum(log.Checksum, false, out bprogramm) && !isFromMaintenanceMode;
                             log.IsBprogram = bprogramm;
                             
                         }

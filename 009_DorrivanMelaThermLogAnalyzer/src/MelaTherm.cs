@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Dorrivan.Conversion;
-using Dorrivan.Contracts;
+using Dorrivan.LogAnalyzer.Contracts;
 using Dorrivan.LogWriter;
 using Dorrivan.ProfiTextTransLib;
 using Dorrivan.Tools.MaintenanceModeChecker;
