@@ -13,7 +13,7 @@ namespace Dorrivan.Tests
     // Protokoll-Analyser 006, 009, 010, 011 auf Protokolldateien, wie die Geräte sie schreiben (Codepage 1252, CR LF)
     public class AnalyzerTests : IDisposable
     {
-        // Prüfsumme eines unverpackten Programms: Zeichen 28-29 = Programm-Id + 3 (hex)
+        // einzeilige Prüfsumme (nicht verwaltetes Programm): Zeichen 28-29 = Programm-Id + 3 (hex)
         private const string ChecksumUniversal = "A1B2C3D4E5F6A7B8C9D0E1F2A3B4" + "05" + "C7"; // Id 2: echt, kein B-Programm
         private const string ChecksumBprogram = "A1B2C3D4E5F6A7B8C9D0E1F2A3B4" + "03" + "C7";  // Id 0: echt, B-Programm
         private const string Separator = "---------------------------------------";
