@@ -12,11 +12,6 @@ namespace Dorrivan.Wpf.Wpf
         private readonly Predicate<object> _canExecute;
         private readonly Action<object> _execute;
 
-        public RelayCommand(Action<object> execute)
-            : this(execute, null)
-        {
-        }
-
         public RelayCommand(Action<object> execute, Predicate<object> canExecute)
         {
             if (execute == null)
