@@ -196,7 +196,7 @@ namespace Dorrivan.FtpServer
 				int iter = 0;
 				string userName = null;
 				string domain = null;
-				string[] roles = Dorrivan.Tools.Common.WinOS.GetCurrentUserRoles(out userName, out domain);
+				string[] roles = Dorrivan.Tools.Common.WinOS.GetCurrentUserRoles(ref userName, ref domain);
 				if(roles != null)
 				{
 					loggingService.InfoFormat(typeof(Common), "{0} - current roles from current user {1}: ", MethodBase.GetCurrentMethod().Name, userName);

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Dorrivan.FtpServer.Server;
+using static Dorrivan.FtpServer.Server;
 
 namespace Dorrivan.FtpServer.Commands
 {

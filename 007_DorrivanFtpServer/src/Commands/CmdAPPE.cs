@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Dorrivan.FtpServer.Server;
+using static Dorrivan.FtpServer.Server;
 
 namespace Dorrivan.FtpServer.Commands
 {
@@ -14,7 +14,7 @@ namespace Dorrivan.FtpServer.Commands
         /// <summary>
         /// C-Tor
         /// </summary>
-        public CmdAPPE() : base(E_FtpCommand.APPE)
+        public CmdAPPE() : base(Common.E_FtpCommand.APPE)
         {
 
         }
@@ -90,7 +90,7 @@ namespace Dorrivan.FtpServer.Commands
                     else
                     {
                         int bytesRead = 0;
-                        if (clientConnection.AppendToFile(bw, path, out bytesRead) == 0)
+                        if (clientConnection.AppendToFile(bw, path, ref bytesRead) == 0)
                         {
                             if (bytesRead == 0)
                             {

@@ -1,6 +1,6 @@
 using System;
 using System.Net;
-using Dorrivan.FtpServer.Server;
+using static Dorrivan.FtpServer.Server;
 
 namespace Dorrivan.FtpServer.Commands
 {
@@ -41,7 +41,7 @@ namespace Dorrivan.FtpServer.Commands
                 if (BitConverter.IsLittleEndian)
                     Array.Reverse(portBytes);
 
-                string response = string.Format(@"{0} Entering Passive Mode ({1},{2},{3},{4},{5},{6})", (int)Common.E_ReplyCodes.R227_EnteringPassiveMode, ipBytes[0], ipBytes[1], ipBytes[2], ipBytes[3], portBytes[0], portBytes[1]);
+                string response = string.Format(@"{0} Entering Passive Mode ({1},{2},{3},{4},{5},{6})", (int)Common.E_ReplyCodes.R227_EnteringPassiveMode_h1_h2_h3_h4_p1_p2, ipBytes[0], ipBytes[1], ipBytes[2], ipBytes[3], portBytes[0], portBytes[1]);
                 cc.SendResponse(response);
                 return 0;
             }

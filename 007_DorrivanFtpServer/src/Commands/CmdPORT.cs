@@ -1,5 +1,5 @@
 using System;
-using Dorrivan.FtpServer.Server;
+using static Dorrivan.FtpServer.Server;
 
 namespace Dorrivan.FtpServer.Commands
 {

@@ -47,7 +47,7 @@ namespace Dorrivan.FtpServer.Commands
                 int bytesRead =0;
                 string filePath = clientConnection.RefUserAccount.BaseDirectory + clientConnection.CurrentSubPath + "\\" + arguments;
                 rc = IsInsideBaseDirectory(clientConnection.RefUserAccount.BaseDirectory, filePath)
-                    ? clientConnection.SaveFile(filePath, out bytesRead)
+                    ? clientConnection.SaveFile(filePath, ref bytesRead)
                     : -1;
 
 				if(rc == 0)
