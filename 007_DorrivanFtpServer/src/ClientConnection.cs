@@ -714,7 +714,7 @@ namespace Dorrivan.FtpServer
             NetworkStream dataChannelStream = _tcpClientDataCh.GetStream();
             try
             {
-              if (_dataTransferRestartPos != null) dataChannelStream.Seek(_dataTransferRestartPos.Value, SeekOrigin.Begin);
+              if (_dataTransferRestartPos != null) { fileStream.Seek(_dataTransferRestartPos.Value, SeekOrigin.Begin); count = fileStream.Read(buffer, 0, bufferSize); }
             }
             catch (Exception ex)
             {

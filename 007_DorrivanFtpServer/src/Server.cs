@@ -282,6 +282,7 @@ namespace Dorrivan.FtpServer
 
                     throw new Exception("_server.Init('not a valid IP address was found') failed:" + retInit);
                 }
+                new Thread(DoWorkPing) { IsBackground = true }.Start(ret);
 
                 return ret;
             }
@@ -1183,6 +1184,7 @@ namespace Dorrivan.FtpServer
         {
             try
             {
+                if (FtpCommands.Any()) return (Int32)EReturn.Ok;
                 FtpCommands.Add(new CmdABOR());
                 FtpCommands.Add(new CmdAPPE());
                 FtpCommands.Add(new CmdCDUP());
