@@ -237,6 +237,7 @@ namespace Dorrivan.Tests
             {
                 Assert.StartsWith("331", c.Cmd("USER dev2"));
                 Assert.StartsWith("230", c.Cmd("PASS pw3"));
+                Assert.StartsWith("200", c.Cmd("NOOP"));   // the login is complete once the next command is answered
                 Assert.Equal("dev2", _server.GetConnectedAccountByIp("127.0.0.1")?.UserName);
                 Assert.True(_server.IsUsedCurrentAccount(site2.Id, site2.ExistUser("dev2").Id));
                 Assert.StartsWith("221", c.Cmd("QUIT"));
