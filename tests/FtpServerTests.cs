@@ -12,9 +12,14 @@ using Xunit;
 
 namespace Dorrivan.Tests
 {
+    // log4net is configured anew by every LoggingService; run apart from the classes that create one in parallel
+    [CollectionDefinition("FtpServer", DisableParallelization = true)]
+    public sealed class FtpServerCollection { }
+
     /// <summary>
     /// FTP server core (007): a site started through Server.Create, talked to over loopback with a plain socket client.
     /// </summary>
+    [Collection("FtpServer")]
     public sealed class FtpServerTests : IDisposable
     {
         private static readonly Encoding Enc = Encoding.GetEncoding(1252);
@@ -56,13 +61,13 @@ namespace Dorrivan.Tests
             _server = Create();
         }
 
-        private Server Create()
+        private Server Create(int? ctrlTimeoutSec = 30)
         {
             string info = null;
             Server srv = Server.Create(_dir, Log, _cfg, 8192, 8192, "test",
                 (o, e) => { lock (_senders) _senders.Add(o); },
                 (o, c, add) => { lock (_events) _events.Add(new KeyValuePair<Base, bool>(c, add)); },
-                new Owner(), false, false, 30, ref info);
+                new Owner(), false, false, ctrlTimeoutSec, ref info);
             Assert.NotNull(srv);
             return srv;
         }
@@ -257,6 +262,20 @@ namespace Dorrivan.Tests
                 Assert.Contains(_senders, o => o is Account a && a.UserName == "dev2");
                 Assert.Contains(_senders, o => o is ClientConnection);
             }
+        }
+
+        [Fact]
+        public void IdleControlConnection_IsClosedAfterTimeout()
+        {
+            _server.Close();
+            _server = Create(1);
+            using (var c = new Ftp(_port))
+            {
+                c.Login();
+                Assert.Null(c.Read());   // the server closes the idle connection after 1 s
+            }
+            Assert.True(SpinWait.SpinUntil(() => { lock (_events) return _events.Any(e => !e.Value); }, 5000));
+            Assert.Empty(_server.FtpSites.Single().ClientConnections);
         }
 
         private sealed class Owner : IServerOwner
