@@ -128,8 +128,8 @@ namespace Dorrivan.Tests
 			Directory.CreateDirectory(services);
 			string name = "InstHelperTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			File.WriteAllText(Path.Combine(services, name + ".service"), "/bin/sleep 60\n");
-			string oldServices = Environment.GetEnvironmentVariable(ServiceController.FolderVariable);
-			Environment.SetEnvironmentVariable(ServiceController.FolderVariable, services);
+			string oldServices = Environment.GetEnvironmentVariable("DORRIVAN_SERVICES_DIR");
+			Environment.SetEnvironmentVariable("DORRIVAN_SERVICES_DIR", services);
 			try
 			{
 				Assert.Equal(ServiceControllerStatus.Stopped, new ServiceController(name).Status);
@@ -143,7 +143,7 @@ namespace Dorrivan.Tests
 			}
 			finally
 			{
-				Environment.SetEnvironmentVariable(ServiceController.FolderVariable, oldServices);
+				Environment.SetEnvironmentVariable("DORRIVAN_SERVICES_DIR", oldServices);
 			}
 		}
 
