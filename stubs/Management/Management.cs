@@ -111,14 +111,14 @@ namespace System.Management
 				string[] addresses = nic.GetIPProperties().UnicastAddresses
 					.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork || a.Address.AddressFamily == AddressFamily.InterNetworkV6)
 					.Select(a => a.Address.ToString()).ToArray();
-				bool ipEnabled = nic.OperationalStatus == OperationalStatus.Up && addresses.Length > 0;
+				bool ipEnabled = nic.OperationalStatus != OperationalStatus.Down && addresses.Length > 0; // loopback reports Unknown
 				byte[] mac = nic.GetPhysicalAddress().GetAddressBytes();
 				rows.Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 				{
 					{ "Description", nic.Description },
 					{ "IPEnabled", ipEnabled },
 					{ "IPAddress", ipEnabled ? addresses : null },
-					{ "MacAddress", mac.Length == 0 ? null : string.Join(":", mac.Select(b => b.ToString("X2"))) },
+					{ "MacAddress", mac.All(b => b == 0) ? null : string.Join(":", mac.Select(b => b.ToString("X2"))) },
 				});
 			}
 			return rows;
@@ -142,7 +142,7 @@ namespace System.Management
 				}
 				rows.Add(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 				{
-					{ "Name", drive.Name.Length > 1 ? drive.Name.TrimEnd('\\', '/') : drive.Name },
+					{ "Name", drive.Name.TrimEnd('\\', '/') }, // as WMI's "C:": callers append "\", so the root gives "\" (not "/\", read as UNC)
 					{ "DriveType", driveType },
 				});
 			}
