@@ -112,7 +112,7 @@ namespace Dorrivan.FtpServerGui
 
                 //----------------------------------------------------------------
                 // ist schon eine Instanz gestarted?
-                bool? fAnotherInstRunning = InstanceManagement.IsAnotherInstanceRunning(loggingService, showMessageBox: true);
+                bool? fAnotherInstRunning = InstanceManagement.IsAnotherInstanceRunning(loggingService, globalMutex: true);
                 // Only a definite true stops startup; false or null (undetermined) both let this
                 // instance continue.
                 if (fAnotherInstRunning == true)
