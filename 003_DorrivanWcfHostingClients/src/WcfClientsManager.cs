@@ -32,7 +32,7 @@ namespace Dorrivan.WcfHosting.Clients
         {
             try
             {
-                ExtLogging.Info(_loggingService, GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name, " sender = " + sender.ToString());
+                ExtLogging.Info(_loggingService, GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name, " sender = " + sender.ToString(), null);
 
                 lock (sender)
                 {

@@ -70,7 +70,7 @@ using Dorrivan.C45LogAnalyzer;
             {
                 if (sender != null && sender.GetType() == typeof(ClientConnection))
                 {
-                    if (Common.GetPropertyName((ClientConnection cc) => cc.RuntimeProgramProtocolPath) == e.PropertyName)
+                    if (Tools.Common.Common.GetPropertyName((ClientConnection cc) => cc.RuntimeProgramProtocolPath) == e.PropertyName)
                     {
                         var clientConnectionSender = sender as ClientConnection;
                         if (clientConnectionSender != null)
