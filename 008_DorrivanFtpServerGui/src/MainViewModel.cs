@@ -335,8 +335,11 @@ namespace Dorrivan.FtpServerGui
                     {
                         throw new Exception("ftp site not found");
                     }
-                    a.IdFtpSite = site.Id;
-                    site.AddAccount(a);
+                    int retAdd = site.AddAccount(a);
+                    if (retAdd != 0)
+                    {
+                        return retAdd;
+                    }
                 }
                 else
                 {
