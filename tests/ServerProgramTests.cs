@@ -284,6 +284,9 @@ namespace Dorrivan.Tests
                 cfg.Save(configFile);
 
                 _domain = AppDomain.CreateDomain("ServerProgram", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+                // Mono's WCF sucht den Vertrag eines konfigurierten Endpoints in allen geladenen Assemblies und scheitert an denen
+                // mit WPF-Typen (008, 014): BridaVan (004) mit dem Vertrag wird deshalb als erste geladen
+                _domain.Load(typeof(Dorrivan.Ftp.BridaVan.Extensions).Assembly.GetName());
                 _host = (ServerProgramHost)_domain.CreateInstanceAndUnwrap(typeof(ServerProgramHost).Assembly.FullName, typeof(ServerProgramHost).FullName);
                 Assert.Equal(0, _host.Start());
             }
@@ -331,7 +334,7 @@ namespace Dorrivan.Tests
             {
                 foreach (var client in _clients)
                 {
-                    try { client.Close(); } catch (Exception) { client.Abort(); }
+                    client.Abort();
                 }
                 try { _host.Stop(); } catch (Exception) { }
                 MelaTrace.Dispose();
