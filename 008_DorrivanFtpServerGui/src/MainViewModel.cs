@@ -12,6 +12,7 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
@@ -677,13 +678,12 @@ namespace Dorrivan.FtpServerGui
             return ret;
         }
 
-        private void Log(bool error, String msg)
+        private void Log(bool error, String msg, [CallerMemberName] String caller = null)
         {
             if (_loggingService == null)
             {
                 return;
             }
-            String caller = new System.Diagnostics.StackFrame(1).GetMethod().Name;
             if (error)
             {
                 _loggingService.Error(GetType(), caller + " " + msg);
