@@ -265,6 +265,32 @@ namespace Dorrivan.Tests
         }
 
         [Fact]
+        public void IsUsedCurrentAccount_ClosesOnlyTheSessionOfAReplacedAccount()
+        {
+            FtpSite site = _server.FtpSites.Single();
+            Assert.Equal(0, site.AddAccount(new Account("dev2", "pw3") { BaseDirectory = _base, Aktiv = true }));
+            using (var c = new Ftp(_port))
+            {
+                Assert.StartsWith("331", c.Cmd("USER dev2"));
+                Assert.StartsWith("230", c.Cmd("PASS pw3"));
+            }
+            using (var c = new Ftp(_port))
+            {
+                c.Login();
+                Assert.StartsWith("200", c.Cmd("NOOP"));
+                // another account once used from the same address: the session stays
+                Assert.False(_server.IsUsedCurrentAccount(site.Id, site.ExistUser("dev2").Id));
+                Assert.StartsWith("200", c.Cmd("NOOP"));
+
+                // the account is replaced by a new one of the same name: the old session is closed so that it can log in again
+                Assert.Equal(0, site.DeleteAccount(site.ExistUser("dev1").Id));
+                Assert.Equal(0, site.AddAccount(new Account("dev1", "pw1") { BaseDirectory = _base, Aktiv = true }));
+                Assert.False(_server.IsUsedCurrentAccount(site.Id, site.ExistUser("dev1").Id));
+                Assert.Null(c.Read());
+            }
+        }
+
+        [Fact]
         public void IdleControlConnection_IsClosedAfterTimeout()
         {
             _server.Close();

@@ -114,6 +114,7 @@ namespace Dorrivan.Tests
                 {
                     Assert.False(c.IsUserConnected(site.Id, acc.Id));
                     Assert.StartsWith("230", ftp.Login("dev1", "pw2"));
+                    Assert.StartsWith("200", ftp.Cmd("NOOP"));   // die Anmeldung ist vollständig, wenn das nächste Kommando beantwortet ist
                     Assert.True(c.IsUserConnected(site.Id, acc.Id));
                     Assert.True(c.IsUserConnectedByIp(site.Id, "127.0.0.1"));
                     Assert.False(c.IsUserConnectedByIp(site.Id, "127.0.0.2"));

@@ -494,7 +494,7 @@ namespace Dorrivan.FtpServer
         // Summary:
         /// <summary>
         /// liefert den angemeldeten Account mit der übergebenen ID. Ist er nicht angemeldet, aber ein anderer (alter)
-        /// Account von der IP-Adresse des Accounts noch verbunden, wird dessen ID in retOldAccountId geliefert (sonst -1).
+        /// Account mit seinem Benutzernamen noch verbunden (der die neue Anmeldung sperrt), wird dessen ID in retOldAccountId geliefert (sonst -1).
         /// </summary>
         public Account GetConnectedAccount(int accountId, ref int retOldAccountId)
         {
@@ -508,9 +508,9 @@ namespace Dorrivan.FtpServer
                 if (cc != null) return cc.RefUserAccount;
 
                 Account acc = GetAccount(accountId);
-                if (acc != null && !String.IsNullOrEmpty(acc.RuntimeRemoteIpAddr))
+                if (acc != null)
                 {
-                    ClientConnection old = conns.FirstOrDefault(o => o.RuntimeRemoteIpAddr == acc.RuntimeRemoteIpAddr);
+                    ClientConnection old = conns.FirstOrDefault(o => String.Equals(o.RefUserAccount.UserName, acc.UserName, StringComparison.OrdinalIgnoreCase));
                     if (old != null) retOldAccountId = old.RefUserAccount.Id;
                 }
 
