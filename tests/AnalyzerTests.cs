@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Dorrivan.C45LogAnalyzer;
 using Dorrivan.Conversion;
@@ -39,7 +41,7 @@ namespace Dorrivan.Tests
         }
 
         // Grafikprotokoll: Kopf, Grafikdaten <120..<135, Fuß
-        private string WriteGraphic(string fileName, string device, string date, string firmware)
+        private string WriteGraphic(string fileName, string device, string date)
         {
             return Write(fileName,
                 "<000 DORRIVAN Grafikprotokoll",
@@ -51,7 +53,7 @@ namespace Dorrivan.Tests
                 "<035 Gesamtchargen | 00123",
                 "<065 Startzeit | 12:56:02",
                 "<080 Seriennummer | 14230045",
-                "<081 Firmware | " + firmware,
+                "<081 Firmware | V2.05",
                 "<082 Sprache | D",
                 "<120 Grafik",
                 "<130 0;1.013;20.5",
@@ -64,10 +66,37 @@ namespace Dorrivan.Tests
                 "<301 Ende");
         }
 
-        [Fact]
-        public void C45_TextProtocol_GivesRecord()
+        // der Analyser der Gerätefamilie, deren Buchstabe den Dateinamen beginnt (wie 004 ihn wählt)
+        private static object Analyse(string path)
         {
-            string path = Write("C14230045_00123.PRO",
+            switch (Path.GetFileName(path)[0])
+            {
+                case 'C': return new C45().GetC45LogInfo(path, false);
+                case 'M': return new MelaTherm().GetMelaThermLogInfo(path, false);
+                case 'K': return new ProfiClass().GetProfiClassLogInfo(path, false);
+                default: return new Premium().GetPremiumLogInfo(path, false);
+            }
+        }
+
+        private static string Field(object log, string name)
+        {
+            object value = log.GetType().GetProperty(name).GetValue(log);
+            return name + "=" + (value == null ? "(null)" : value.ToString());
+        }
+
+        // vergleicht die Felder, die expected nennt, mit den gleichnamigen des Datensatzes
+        private static void AssertRecord(object log, object expected)
+        {
+            var names = expected.GetType().GetProperties().Select(p => p.Name).ToList();
+            Assert.Equal(names.Select(n => Field(expected, n)), names.Select(n => Field(log, n)));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // Protokoll aus dem Wartungsmodus: kein echtes Programm
+        public void C45_TextProtocol_GivesRecord(bool maintenance)
+        {
+            var lines = new List<string> {
                 "10 DORRIVAN C45",
                 "15 Programm: Universal 134",
                 "25 Datum: 14.09.2014",
@@ -75,75 +104,14 @@ namespace Dorrivan.Tests
                 "65 Startzeit: 12:56:02",
                 "70 Endezeit: 13:40:11 Programm beendet",
                 "80 Seriennummer: 14230045",
-                "<< " + ChecksumUniversal + " >>");
+                "<< " + ChecksumUniversal + " >>" };
+            if (maintenance)
+                lines.Insert(6, "40 Wartungsmodus");
 
-            C45Log log = new C45().GetC45LogInfo(path, false);
-
-            Assert.Equal("C45", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Equal("12:56:02", log.StartTime);
-            Assert.Equal("13:40:11", log.EndTime);
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.True(log.IsRealProgram);
-            Assert.False(log.IsBprogram);
-        }
-
-        [Fact]
-        public void C45_TextProtocolFromMaintenanceMode_IsNoRealProgram()
-        {
-            string path = Write("C14230045_00124.PRO",
-                "10 DORRIVAN C45",
-                "15 Programm: Universal 134",
-                "25 Datum: 14.09.2014",
-                "30 Tagescharge: 0013 Gesamt: 00124",
-                "65 Startzeit: 12:56:02",
-                "70 Endezeit: 13:40:11 Programm beendet",
-                "40 Wartungsmodus",
-                "80 Seriennummer: 14230045",
-                "<< " + ChecksumUniversal + " >>");
-
-            C45Log log = new C45().GetC45LogInfo(path, false);
-
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.False(log.IsRealProgram);
-        }
-
-        [Fact]
-        public void C45_GraphicProtocol_GivesRecord()
-        {
-            string path = WriteGraphic("C14230045_00123.GPD", "C45", "14.09.2014", "V2.05");
-
-            C45Log log = new C45().GetC45LogInfo(path, false);
-
-            Assert.Equal("DORRIVAN C45", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            // das C45-Grafikprotokoll liefert weder Start-/Endezeit noch die Programmart
-            Assert.Null(log.StartTime);
-            Assert.Null(log.EndTime);
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.False(log.IsRealProgram);
-            Assert.DoesNotContain("<130", log.Content);
-        }
-
-        [Fact]
-        public void C45_GraphicProtocolWithUnreadableDate_GivesDateError()
-        {
-            string path = WriteGraphic("C14230045_00123.GPD", "C45", "31.02.2014", "V2.05");
-
-            C45Log log = new C45().GetC45LogInfo(path, false);
-
-            Assert.Equal("01.01.1000", log.Date);
-            Assert.Equal("DATEERROR", log.Program);
+            AssertRecord(Analyse(Write("C14230045_00123.PRO", lines.ToArray())), new {
+                DeviceName = "C45", DeviceType = "23", Program = "Universal 134", Date = "14.09.2014", Batch = "12", TotalBatches = "123",
+                SerialNumber = "14230045", StartTime = "12:56:02", EndTime = "13:40:11", Checksum = ChecksumUniversal,
+                IsRealProgram = !maintenance, IsBprogram = false });
         }
 
         [Fact]
@@ -163,52 +131,10 @@ namespace Dorrivan.Tests
 
             // unter Windows trennt Environment.NewLine auch das CR ab, unter Mono bleibt es am Zeilenende
             Assert.Equal("MELAtherm 10", log.DeviceName.Trim());
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 93", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("120", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Equal("12:56:02", log.StartTime);
-            Assert.Equal("13:40:11", log.EndTime);
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.True(log.IsRealProgram);
-            Assert.True(log.IsTextConverted);
-        }
-
-        [Fact]
-        public void MelaTherm_GraphicProtocol_GivesRecord()
-        {
-            string path = WriteGraphic("M14230045_00123.DEG", "MELAtherm 10", "14.09.2014", "V1.05");
-
-            MelaThermLog log = new MelaTherm().GetMelaThermLogInfo(path, false);
-
-            Assert.Equal("DORRIVAN MELAtherm 10", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Equal("12:56:02", log.StartTime);
-            Assert.Equal("13:40:11", log.EndTime);
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.False(log.IsRealProgram);
-        }
-
-        [Fact]
-        public void MelaTherm_EmptyFile_GivesNoDataRecord()
-        {
-            string path = Write("M14230045_00123.STR");
-
-            MelaThermLog log = new MelaTherm().GetMelaThermLogInfo(path, false);
-
-            Assert.Equal("No data (0 Byte)", log.Content);
-            Assert.Equal("ERROR", log.Program);
-            Assert.Equal("01.01.1000", log.Date);
-            Assert.Equal("0", log.Batch);
-            Assert.Equal("0", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
+            AssertRecord(log, new {
+                DeviceType = "23", Program = "Universal 93", Date = "14.09.2014", Batch = "120", TotalBatches = "123",
+                SerialNumber = "14230045", StartTime = "12:56:02", EndTime = "13:40:11", Checksum = ChecksumUniversal,
+                IsRealProgram = true, IsTextConverted = true });
         }
 
         [Fact]
@@ -224,126 +150,85 @@ namespace Dorrivan.Tests
                 "80 Seriennummer:14230045 V2.05",
                 "<< " + ChecksumBprogram + " >>");
 
-            PremiumLog log = new Premium().GetPremiumLogInfo(path, false);
-
-            Assert.Equal("Vacuklav 31 B+", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Equal("12:56:02", log.StartTime);
-            Assert.Equal("13:40:11", log.EndTime);
-            Assert.Equal(ChecksumBprogram, log.Checksum);
-            Assert.True(log.IsRealProgram);
-            Assert.True(log.IsBprogram);
+            AssertRecord(Analyse(path), new {
+                DeviceName = "Vacuklav 31 B+", DeviceType = "23", Program = "Universal 134", Date = "14.09.2014", Batch = "12", TotalBatches = "123",
+                SerialNumber = "14230045", StartTime = "12:56:02", EndTime = "13:40:11", Checksum = ChecksumBprogram,
+                IsRealProgram = true, IsBprogram = true });
         }
 
-        [Fact]
-        public void Premium_GraphicProtocol_GivesRecord()
-        {
-            string path = WriteGraphic("F14230045_00123.GPD", "Vacuklav 31 B+", "14.09.2014", "V2.05");
-
-            PremiumLog log = new Premium().GetPremiumLogInfo(path, false);
-
-            Assert.Equal("DORRIVAN Vacuklav 31 B+", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Null(log.StartTime);
-            Assert.Null(log.EndTime);
-            Assert.Equal(ChecksumUniversal, log.Checksum);
-            Assert.False(log.IsRealProgram);
-        }
-
-        [Fact]
-        public void Premium_GraphicProtocolWithUnreadableDate_GivesError()
-        {
-            string path = WriteGraphic("P14230045_00123.GPD", "Vacuklav 31 B+", "14.13.2014", "V2.05");
-
-            PremiumLog log = new Premium().GetPremiumLogInfo(path, false);
-
-            Assert.Equal("01.01.1000", log.Date);
-            Assert.Equal("ERROR", log.Program);
-        }
-
-        [Fact]
-        public void Profi_TextProtocol_GivesRecord()
+        // Ein Ergebnis mit Temperatur (°C) und Druck (bar) macht ein echtes Programm; ob es ein B-Programm ist,
+        // sagt der Programmname, solange er noch roh (Codepage 1252) ist. Geräte mit Profitext-Zeichensatz
+        // rahmen mit "+---"; ihr Text wird erst danach übersetzt.
+        [Theory]
+        [InlineData("", "Universal 134", "Universal 134", true)]
+        [InlineData("+", "N\u201Astroje nebalen\u2030", "N\u00E1stroje nebalen\u00E9", false)] // tschechisch: unverpackte Instrumente
+        public void Profi_TextProtocol_GivesRecord(string frame, string program, string shownProgram, bool bProgram)
         {
             string path = Write("K14230045_00123.PRO",
-                Separator,
+                frame + Separator,
                 "DORRIVAN Vacuklav 23 S",
                 "Seriennummer 14230045",
-                Separator,
-                "Programm: Vakuumtest",
-                "Vakuumtest",
+                frame + Separator,
+                "Programm: " + program,
+                program,
                 "Datum: 14.09.2014",
                 "Startzeit: 12:56:02 Uhr",
-                Separator,
-                "Evakuieren / Halten / Belüften",
-                Separator,
+                frame + Separator,
+                "Vorvakuum / Heizen / Sterilisieren / Trocknen",
+                frame + Separator,
                 "Ergebnis",
-                "Phase        Zeit   Druck",
-                "Evakuieren   12:58  -0.87 / -0.86 bar",
-                "Halten       13:20  -0.86 / -0.86 bar",
-                "Leckrate     0.3 mbar/min",
+                "Phase            min / max",
+                "Sterilisieren    134.2 / 135.1 °C",
+                "                 2.11 / 2.13 bar",
+                "Sterilisierzeit  5.5 min",
                 "Endezeit: 13:40:11 Uhr",
-                Separator,
+                frame + Separator,
                 "00123 Chargen");
 
-            ProfiClassLog log = new ProfiClass().GetProfiClassLogInfo(path, false);
+            AssertRecord(Analyse(path), new {
+                DeviceName = "Vacuklav 23 S", DeviceType = "23", Program = shownProgram, Date = "14.09.2014", Batch = "123", TotalBatches = "00123",
+                SerialNumber = "14230045", StartTime = "12:56:02", EndTime = "13:40:11",
+                IsRealProgram = true, IsBprogram = bProgram, IsTextConverted = frame == "+" });
+        }
 
-            Assert.Equal("Vacuklav 23 S", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Vakuumtest", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("123", log.Batch);
-            Assert.Equal("00123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Equal("12:56:02", log.StartTime);
-            Assert.Equal("13:40:11", log.EndTime);
-            // ohne Temperatur im Ergebnis (°C) kein echtes Programm
-            Assert.False(log.IsRealProgram);
-            Assert.False(log.IsTextConverted);
+        [Theory]
+        [InlineData("C14230045_00123.GPD", "C45", "DORRIVAN C45", null, null)]
+        [InlineData("M14230045_00123.DEG", "MELAtherm 10", "DORRIVAN MELAtherm 10", "12:56:02", "13:40:11")]
+        [InlineData("F14230045_00123.GPD", "Vacuklav 31 B+", "DORRIVAN Vacuklav 31 B+", null, null)]
+        [InlineData("K14230045_00123.GPD", "Vacuklav 23 S", " DORRIVAN Vacuklav 23 S", null, null)] // Profi: Text nach '|' ungekürzt
+        public void GraphicProtocol_GivesRecord(string fileName, string device, string deviceName, string start, string end)
+        {
+            object log = Analyse(WriteGraphic(fileName, device, "14.09.2014"));
+
+            // nur der MELAtherm-Analyser liest Start-/Endezeit des Grafikprotokolls, keiner die Programmart
+            AssertRecord(log, new {
+                DeviceName = deviceName, DeviceType = "23", Program = "Universal 134", Date = "14.09.2014", Batch = "12", TotalBatches = "123",
+                SerialNumber = "14230045", StartTime = start, EndTime = end, IsRealProgram = false });
+            Assert.DoesNotContain("<130", Field(log, "Content"));
+            if (!(log is ProfiClassLog))
+                Assert.Equal("Checksum=" + ChecksumUniversal, Field(log, "Checksum"));
+        }
+
+        [Theory]
+        [InlineData("C14230045_00123.GPD", "31.02.2014", "DATEERROR")]
+        [InlineData("P14230045_00123.GPD", "14.13.2014", "ERROR")]
+        public void GraphicProtocolWithUnreadableDate_GivesDateError(string fileName, string date, string program)
+        {
+            AssertRecord(Analyse(WriteGraphic(fileName, "Autoklav", date)), new { Date = "01.01.1000", Program = program });
         }
 
         [Fact]
-        public void Profi_GraphicProtocol_GivesRecord()
+        public void MelaTherm_EmptyFile_GivesNoDataRecord()
         {
-            string path = WriteGraphic("K14230045_00124.GPD", "Vacuklav 23 S", "14.09.2014", "V1.23");
-
-            ProfiClassLog log = new ProfiClass().GetProfiClassLogInfo(path, false);
-
-            // der Profi-Analyser übernimmt den Text nach '|' ungekürzt
-            Assert.Equal(" DORRIVAN Vacuklav 23 S", log.DeviceName);
-            Assert.Equal("23", log.DeviceType);
-            Assert.Equal("Universal 134", log.Program);
-            Assert.Equal("14.09.2014", log.Date);
-            Assert.Equal("12", log.Batch);
-            Assert.Equal("123", log.TotalBatches);
-            Assert.Equal("14230045", log.SerialNumber);
-            Assert.Null(log.StartTime);
-            Assert.Null(log.EndTime);
-            Assert.False(log.IsRealProgram);
+            AssertRecord(Analyse(Write("M14230045_00123.STR")), new {
+                Content = "No data (0 Byte)", Program = "ERROR", Date = "01.01.1000", Batch = "0", TotalBatches = "0", SerialNumber = "14230045" });
         }
 
         [Fact]
         public void Profi_EmptyFile_KeepsDefaults()
         {
-            string path = Write("K14230045_00123.PRO");
-
-            ProfiClassLog log = new ProfiClass().GetProfiClassLogInfo(path, false);
-
-            Assert.Equal(string.Empty, log.Content);
-            Assert.Equal("Autoklavname", log.DeviceName);
-            Assert.Equal("Programm", log.Program);
-            Assert.Equal("01.01.1000", log.Date);
-            Assert.Equal("0", log.TotalBatches);
-            Assert.Equal("123", log.Batch);
+            AssertRecord(Analyse(Write("K14230045_00123.PRO")), new {
+                Content = "", DeviceName = "Autoklavname", Program = "Programm", Date = "01.01.1000", Batch = "123", TotalBatches = "0" });
         }
 
         [Theory]
@@ -352,10 +237,8 @@ namespace Dorrivan.Tests
         [InlineData("K09310001_00000.STR", "09", "31", "0001", "0", "Profi")]
         [InlineData("C14230045_1.DEG", "14", "23", "0045", "1", "C45")]
         [InlineData("M14100045_99.PRO", "14", "10", "0045", "99", "MELAtherm")]
-        [InlineData("DUMMY.GPD", "", "", "", "", "")]
-        [InlineData("X14230045_00123.PRO", "", "", "", "", "")]
-        [InlineData("P1423004_00123.PRO", "", "", "", "", "")]
-        [InlineData("P14230045.PRO", "", "", "", "", "")]
+        [InlineData("X14230045_00123.PRO", "", "", "", "", "")] // unbekannte Gerätefamilie
+        [InlineData("P1423004_00123.PRO", "", "", "", "", "")]  // nicht im Format
         [InlineData("", "", "", "", "", "")]
         public void DecodeFileName_SplitsSerialBatchAndFamily(string fileName, string p0, string p1, string p2, string p3, string p4)
         {

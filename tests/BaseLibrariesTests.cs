@@ -81,6 +81,7 @@ namespace Dorrivan.Tests
 		[InlineData("Universal-Programm", "", false, true)]
 		[InlineData("Unverpackt 134", "", true, false)]
 		[InlineData("Instrumente unverpackt", "", true, true)]
+		[InlineData("Êêcìpyéeêì÷", "Ÿeã yëaçoÛçå", false, false)] // russisch, zweizeilig: "без упаковки" steht in der zweiten Zeile
 		public void IsBprogramFromProgramName(string programName, string row, bool isPreClassics, bool expected)
 		{
 			Assert.Equal(expected, ProgramTypeChecker.IsBprogramFromProgramName(programName, row, isPreClassics));

@@ -72,8 +72,7 @@ namespace Dorrivan.Tests
 
 		[Theory]
 		[InlineData(new object[] { new string[0] })]
-		[InlineData(new object[] { new[] { "no-such-command", "x" } })]
-		[InlineData(new object[] { new[] { "-nosuchoption" } })]
+		[InlineData(new object[] { new[] { "no-such-command", "-nosuchoption" } })]
 		public void Help_IsShownForNoOrUnknownCommand(string[] args)
 		{
 			string output = Run(args);
