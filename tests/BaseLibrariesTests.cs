@@ -135,6 +135,9 @@ namespace Dorrivan.Tests
 			File.WriteAllText(Path.Combine(dir, "Charge_0.txt"), "");
 			File.WriteAllText(Path.Combine(dir, "Charge_1.txt"), "");
 			Assert.Equal("Charge_2", Files.CreateUniqueFileName(dir, "Charge", ".txt", "_"));
+			// die nächste Nummer folgt der höchsten, nicht der als Text letzten (_9)
+			for (int i = 2; i <= 10; i++) File.WriteAllText(Path.Combine(dir, "Charge_" + i + ".txt"), "");
+			Assert.Equal("Charge_11", Files.CreateUniqueFileName(dir, "Charge", ".txt", "_"));
 			Assert.Null(Files.CreateUniqueFileName(Path.Combine(dir, "fehlt"), "Charge", ".txt", "_"));
 		}
 

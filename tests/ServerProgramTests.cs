@@ -280,7 +280,12 @@ namespace Dorrivan.Tests
                 settings["IpWcfServiceHost"].SetAttributeValue("value", "127.0.0.1:" + WcfPort);
                 settings["BridaVan"].SetAttributeValue("value", bridaVan ? "true" : "false");
                 cfg.Root.Element("log4net").Element("appender").Element("file").ReplaceWith(new XElement("file", new XAttribute("value", Path.Combine(Dir, "FtpServer.log"))));
-                cfg.Root.Element("system.serviceModel").Element("client").Element("endpoint").SetAttributeValue("address", MelaTrace.Address.ToString());
+                // Mono hat keinen net.pipe-Client: der MELAtrace-Endpoint zeigt auf den Stand-in (net.tcp ohne Sicherheit)
+                XElement model = cfg.Root.Element("system.serviceModel"), endpoint = model.Element("client").Element("endpoint");
+                endpoint.SetAttributeValue("address", MelaTrace.Address.ToString());
+                endpoint.SetAttributeValue("binding", "netTcpBinding");
+                endpoint.SetAttributeValue("bindingConfiguration", "tcp");
+                model.AddFirst(new XElement("bindings", new XElement("netTcpBinding", new XElement("binding", new XAttribute("name", "tcp"), new XElement("security", new XAttribute("mode", "None"))))));
                 string configFile = Path.Combine(Dir, "ServerProgram.config");
                 cfg.Save(configFile);
 

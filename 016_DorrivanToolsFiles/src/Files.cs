@@ -154,7 +154,7 @@ namespace Dorrivan.Tools.Files
           return fileName + @add + "0";
         }
 
-        var orderedList = files.OrderByDescending(o => o);
+        var orderedList = files.OrderByDescending(o => o.Length).ThenByDescending(o => o);
         var lastFileName = orderedList.First();
 
         var lastFileNameWithoutExt = Path.GetFileNameWithoutExtension(lastFileName);

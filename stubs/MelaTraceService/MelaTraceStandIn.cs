@@ -14,7 +14,7 @@ namespace Stubs.MelaTraceService
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class MelaTraceStandIn : ICommunicationService, IDisposable
     {
-        /// <summary>The address the server program's .config names for its MELAtrace client endpoint.</summary>
+        /// <summary>The net.tcp address that a run here gives the server program's MELAtrace client endpoint (see README).</summary>
         public const string DefaultAddress = "net.tcp://127.0.0.1:8733/MELAtraceService/";
 
         private readonly List<KeyValuePair<string, string>> _calls = new List<KeyValuePair<string, string>>();
