@@ -66,6 +66,12 @@ namespace Dorrivan.Tests
                 "<301 Ende");
         }
 
+        private static void Replace(string path, string oldText, string newText)
+        {
+            Encoding cp1252 = Encoding.GetEncoding(1252);
+            File.WriteAllText(path, File.ReadAllText(path, cp1252).Replace(oldText, newText), cp1252);
+        }
+
         // der Analyser der Gerätefamilie, deren Buchstabe den Dateinamen beginnt (wie 004 ihn wählt)
         private static object Analyse(string path)
         {
@@ -210,11 +216,55 @@ namespace Dorrivan.Tests
         }
 
         [Theory]
-        [InlineData("C14230045_00123.GPD", "31.02.2014", "DATEERROR")]
-        [InlineData("P14230045_00123.GPD", "14.13.2014", "ERROR")]
-        public void GraphicProtocolWithUnreadableDate_GivesDateError(string fileName, string date, string program)
+        [InlineData("C14230045_00123.GPD", "31.02.2014", "01.01.1000", "DATEERROR")]
+        [InlineData("C14230045_00123.GPD", "", "01.01.1000", "DATEERROR")]
+        [InlineData("P14230045_00123.GPD", "14.13.2014", "01.01.1000", "ERROR")]
+        [InlineData("P14230045_00123.GPD", "1.9", "01.01.1000", "ERROR")]
+        [InlineData("K14230045_00123.GPD", "9/14/2014", "14.09.2014", "Universal 134")] // amerikanisch: Monat/Tag/Jahr
+        public void GraphicProtocolDate_IsNormalisedOrGivesDateError(string fileName, string date, string shownDate, string program)
         {
-            AssertRecord(Analyse(WriteGraphic(fileName, "Autoklav", date)), new { Date = "01.01.1000", Program = program });
+            AssertRecord(Analyse(WriteGraphic(fileName, "Autoklav", date)), new { Date = shownDate, Program = program });
+        }
+
+        // abgeschnittene Datei: Prüfsumme ohne Endemarke
+        [Theory]
+        [InlineData("C14230045_00123.PRO", "<< " + ChecksumUniversal + " >>", "<< " + ChecksumUniversal)]
+        [InlineData("C14230045_00123.GPD", "<291\r\n", "")]
+        public void C45_ChecksumWithoutEndMarker_GivesRecordWithoutChecksum(string fileName, string oldText, string newText)
+        {
+            string path = fileName.EndsWith("GPD")
+                ? WriteGraphic(fileName, "C45", "14.09.2014")
+                : Write(fileName, "10 DORRIVAN C45", "25 Datum: 14.09.2014", "<< " + ChecksumUniversal + " >>");
+            Replace(path, oldText, newText);
+
+            AssertRecord(Analyse(path), new { DeviceName = fileName.EndsWith("GPD") ? "DORRIVAN C45" : "C45", Date = "14.09.2014", Checksum = "" });
+        }
+
+        // Firmwarezeile, deren letzter Teil kein Datum ist: keine UTF-8-Umwandlung, das Protokoll wird weiter gelesen
+        [Theory]
+        [InlineData("P14230045_00123.PRO", "81 MELAwin 3.1.0a")]
+        [InlineData("P14230045_00123.GPD", "<081 Firmware | V3.1.0a")]
+        public void Premium_VersionLineWithoutDate_IsSkipped(string fileName, string versionLine)
+        {
+            string path = fileName.EndsWith("GPD")
+                ? WriteGraphic(fileName, "Vacuklav 31 B+", "14.09.2014")
+                : Write(fileName, "10 DORRIVAN Vacuklav 31 B+", "25 Datum: 14.09.2014", "81 V2.05");
+            Replace(path, fileName.EndsWith("GPD") ? "<081 Firmware | V2.05" : "81 V2.05", versionLine);
+
+            AssertRecord(Analyse(path), new { Date = "14.09.2014", SerialNumber = "14230045" });
+        }
+
+        // Grafikprotokoll ohne Endemarke <135: die Grafikdaten reichen von <120 bis zum Dateiende
+        [Fact]
+        public void Premium_GraphicWithoutEndMarker_KeepsAllGraphicData()
+        {
+            string path = WriteGraphic("P14230045_00123.GPD", "Vacuklav 31 B+", "14.09.2014");
+            Replace(path, "<135 Ende Grafik\r\n", string.Empty);
+
+            PremiumLog log = new Premium().GetPremiumLogInfo(path, true);
+
+            Assert.StartsWith("<120 Grafik", log.GraphicData);
+            Assert.EndsWith("<301 Ende\r\n", log.GraphicData);
         }
 
         [Fact]

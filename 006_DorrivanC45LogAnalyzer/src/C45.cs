@@ -95,8 +95,11 @@ namespace Dorrivan.C45LogAnalyzer
             if (log.Content.Contains("<<"))
             {
                 string checksum = log.Content.Substring(log.Content.IndexOf("<<"));
-                checksum = checksum.Remove(checksum.IndexOf(">>"));
-                log.Checksum = checksum.Replace("<<", string.Empty).Trim();
+                if (!(checksum.IndexOf(">>") < 1))
+                {
+                    checksum = checksum.Remove(checksum.IndexOf(">>"));
+                    log.Checksum = checksum.Replace("<<", string.Empty).Trim();
+                }
             }
 
             for (int i = 0; i <= lines.Length - 1; i++)
@@ -156,7 +159,7 @@ namespace Dorrivan.C45LogAnalyzer
                         if (pair.Length > 2)
                         {
                             log.Batch = pair[1].TrimStart();
-                            string res = log.Batch.Remove(log.Batch.IndexOf(' '));
+                            string res = log.Batch.Split(' ')[0];
                             log.Batch = res.TrimStart('0');
                             LogWriter.LogTracer.WriteMessage("Tagescharge: " + log.Batch, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                         }
@@ -269,12 +272,12 @@ namespace Dorrivan.C45LogAnalyzer
                         if (text.Length > 1)
                         {
                             log.Date = text[1].Trim().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
-                            if (log.Date.Substring(1, 1) == ".")
+                            if (log.Date.Length > 1 && log.Date.Substring(1, 1) == ".")
                             {
                                 log.Date = "0" + log.Date;
                             }
 
-                            if (log.Date.Substring(4, 1) == ".")
+                            if (log.Date.Length > 4 && log.Date.Substring(4, 1) == ".")
                             {
                                 log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3, log.Date.Length - 3);
                             }
@@ -308,8 +311,11 @@ namespace Dorrivan.C45LogAnalyzer
                 if (log.Content.Contains("<290"))
                 {
                     string checksum = log.Content.Substring(log.Content.IndexOf("<290"));
-                    checksum = checksum.Remove(checksum.IndexOf("<291"));
-                    log.Checksum = checksum.Replace("<290", string.Empty).Trim();
+                    if (!(checksum.IndexOf("<291") < 1))
+                    {
+                        checksum = checksum.Remove(checksum.IndexOf("<291"));
+                        log.Checksum = checksum.Replace("<290", string.Empty).Trim();
+                    }
                 }
 
                 int totalBatches = 0;

@@ -170,8 +170,8 @@ namespace Dorrivan.MelaThermLogAnalyzer
                         if (arrayLine.Length > 1)
                         {
                             log.Date = arrayLine[1].Trim().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
-                            if (log.Date.Substring(1, 1) == ".") { log.Date = "0" + log.Date; }
-                            if (log.Date.Substring(4, 1) == ".") { log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3, log.Date.Length - 3); }
+                            if (log.Date.Length > 1 && log.Date.Substring(1, 1) == ".") { log.Date = "0" + log.Date; }
+                            if (log.Date.Length > 4 && log.Date.Substring(4, 1) == ".") { log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3, log.Date.Length - 3); }
 
                             //Trace
                             LogWriter.LogWriter.LogTracer.WriteMessage("Datum: " + log.Date, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogLevel.LogLevelInfo);
@@ -195,7 +195,7 @@ namespace Dorrivan.MelaThermLogAnalyzer
                         if (arrayLine.Length > 1)
                         {
                             string batch = arrayLine[1].Trim();
-                            log.StartTime = batch.TrimStart('0').Replace(Environment.NewLine, string.Empty);
+                            log.StartTime = batch.Replace(Environment.NewLine, string.Empty);
 
                             //Trace
                             LogWriter.LogWriter.LogTracer.WriteMessage("Startzeit: " + log.StartTime, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogLevel.LogLevelInfo);

@@ -319,12 +319,11 @@ namespace Dorrivan.PremiumLogAnalyzer
 
                         if (date.Length > 2)
                         {
-                            int year = int.Parse(date[2]);
-                            int month = int.Parse(date[1]);
-                            int day = int.Parse(date[0]);
-
                             try
                             {
+                                int year = int.Parse(date[2]);
+                                int month = int.Parse(date[1]);
+                                int day = int.Parse(date[0]);
                                 DateTime createFileDate = new DateTime(year, month, day);
 
                                 if (createFileDate >= this._releaseDateUTF8)
@@ -368,7 +367,7 @@ namespace Dorrivan.PremiumLogAnalyzer
             {
                 if (loadAllData)
                 {
-                    log.GraphicData = log.Content.Substring(log.Content.IndexOf("<120"), log.Content.Length - (log.Content.IndexOf("<130")));
+                    log.GraphicData = log.Content.Substring(log.Content.IndexOf("<120"), log.Content.Length - (log.Content.IndexOf("<120")));
                 }
 
                 log.Content = log.Content.Substring(0, log.Content.IndexOf("<120") - 1);
@@ -420,11 +419,11 @@ namespace Dorrivan.PremiumLogAnalyzer
                     {
                         log.Date = parts[1].Trim().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
 
-                        if (log.Date.Substring(1, 1) == ".")
+                        if (log.Date.Length > 1 && log.Date.Substring(1, 1) == ".")
                         {
                             log.Date = "0" + log.Date;
                         }
-                        if (log.Date.Substring(4, 1) == ".")
+                        if (log.Date.Length > 4 && log.Date.Substring(4, 1) == ".")
                         {
                             log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3);
                         }
@@ -487,18 +486,25 @@ namespace Dorrivan.PremiumLogAnalyzer
 
                             if (date.Length > 2)
                             {
-                                int year = int.Parse(date[2]);
-                                int month = int.Parse(date[1]);
-                                int day = int.Parse(date[0]);
-                                DateTime createFileDate = new DateTime(year, month, day);
-
-                                if (createFileDate >= this._releaseDateUTF8)
+                                try
                                 {
-                                    // content
-                                    log.Content = ConvertUtf8String(log.Content);
+                                    int year = int.Parse(date[2]);
+                                    int month = int.Parse(date[1]);
+                                    int day = int.Parse(date[0]);
+                                    DateTime createFileDate = new DateTime(year, month, day);
 
-                                    // program
-                                    log.Program = ConvertUtf8String(log.Program);
+                                    if (createFileDate >= this._releaseDateUTF8)
+                                    {
+                                        // content
+                                        log.Content = ConvertUtf8String(log.Content);
+
+                                        // program
+                                        log.Program = ConvertUtf8String(log.Program);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 2);
                                 }
                             }
                         }

@@ -224,18 +224,18 @@ namespace Dorrivan.ProfiLogAnalyzer
 
                                 if (dateArray.Length == 3)
                                 {
-                                    sTemp[1] = string.Format("{0}.{1}.{2}", dateArray[2], dateArray[1], dateArray[0]);
+                                    sTemp[1] = string.Format("{0}.{1}.{2}", dateArray[1], dateArray[0], dateArray[2]);
                                 }
                             }
 
                             log.Date = sTemp[1].Trim();
 
-                            if (log.Date.Substring(1, 1) == ".")
+                            if (log.Date.Length > 1 && log.Date.Substring(1, 1) == ".")
                             {
                                 log.Date = "0" + log.Date;
                             }
 
-                            if (log.Date.Substring(4, 1) == ".")
+                            if (log.Date.Length > 4 && log.Date.Substring(4, 1) == ".")
                             {
                                 log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3, log.Date.Length - 3);
                             }
@@ -341,12 +341,12 @@ namespace Dorrivan.ProfiLogAnalyzer
                         {
                             log.Date = sTemp[1].Trim().Replace(Environment.NewLine, string.Empty).Replace(" ", string.Empty);
 
-                            if (log.Date.Substring(1, 1) == ".")
+                            if (log.Date.Length > 1 && log.Date.Substring(1, 1) == ".")
                             {
                                 log.Date = "0" + log.Date;
                             }
 
-                            if (log.Date.Substring(4, 1) == ".")
+                            if (log.Date.Length > 4 && log.Date.Substring(4, 1) == ".")
                             {
                                 log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3, log.Date.Length - 3);
                             }
