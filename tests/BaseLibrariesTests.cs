@@ -186,5 +186,32 @@ namespace Dorrivan.Tests
 			Assert.All(ips, ip => Assert.Contains(ip, machine));
 			Assert.All(ips, ip => Assert.True(Net.IsGueltigerIpAddrString(ip)));
 		}
+
+		[Fact]
+		public void IsGueltigerIpAddrString_TakesOnlyAWholeAddress()
+		{
+			foreach (Func<string, bool?> isValid in new Func<string, bool?>[] { Net.IsGueltigerIpAddrString, Common.IsGueltigerIpAddrString })
+			{
+				Assert.True(isValid("192.168.0.1"));
+				Assert.False(isValid("10.192.168.0.1"));
+				Assert.False(isValid("Server 192.168.0.1"));
+			}
+		}
+
+		private class CloneSample
+		{
+			public int[] Ports { get; set; }
+			public string[] Names { get; set; }
+		}
+
+		[Fact]
+		public void CloneObjectPropertyValues_CopiesArrayElements()
+		{
+			var source = new CloneSample { Ports = new[] { 21, 2121 }, Names = new[] { "Autoklav", "Thermodesinfektor" } };
+			var clone = new CloneSample();
+			Assert.Equal(0, Common.CloneObjectPropertyValues(source, clone));
+			Assert.Equal(source.Ports, clone.Ports);
+			Assert.Equal(source.Names, clone.Names);
+		}
 	}
 }

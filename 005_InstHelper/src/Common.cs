@@ -105,6 +105,7 @@ namespace InstHelper
                         p.Kill();
                         while (!p.WaitForExit(500))
                             Thread.Sleep(100);
+                        p.Dispose();
                     }
                 }
                 return 0;

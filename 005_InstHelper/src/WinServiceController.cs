@@ -24,9 +24,9 @@ namespace InstHelper
             try
             {
                 if (_serviceName == null) return false;
-                var sc = new ServiceController(_serviceName);
+                using var sc = new ServiceController(_serviceName);
                 sc.Refresh();
-                if ((sc.Status == ServiceControllerStatus.Paused) || (sc.Status == ServiceControllerStatus.Stopped))
+                if (sc.Status == ServiceControllerStatus.Stopped)
                     return true;
                 return false;
             }
@@ -48,7 +48,7 @@ namespace InstHelper
             try
             {
                 if (_serviceName == null) return false;
-                var sc = new ServiceController(_serviceName);
+                using var sc = new ServiceController(_serviceName);
                 sc.Refresh();
                 if (sc.Status == ServiceControllerStatus.Running)
                     return true;
@@ -70,11 +70,11 @@ namespace InstHelper
             try
             {
                 if (_serviceName == null) return -2;
-                var sc = new ServiceController(_serviceName);
+                using var sc = new ServiceController(_serviceName);
                 if (sc.Status != ServiceControllerStatus.Stopped) return -3;
                 var waitForStartCycles = 0;
                 sc.Start();
-                while (sc.Status == ServiceControllerStatus.Stopped)
+                while (sc.Status != ServiceControllerStatus.Running)
                 {
                     Thread.Sleep(1000);
                     sc.Refresh();
@@ -94,11 +94,11 @@ namespace InstHelper
             try
             {
                 if (_serviceName == null) return -2;
-                var sc = new ServiceController(_serviceName);
+                using var sc = new ServiceController(_serviceName);
                 if (sc.Status != ServiceControllerStatus.Running) return -3;
                 var waitForStopCycles = 0;
                 sc.Stop();
-                while (sc.Status == ServiceControllerStatus.Running)
+                while (sc.Status != ServiceControllerStatus.Stopped)
                 {
                     Thread.Sleep(1000);
                     sc.Refresh();

@@ -257,6 +257,10 @@ namespace Dorrivan.Tools.Common
             catch (Exception ex)
             {
                 info = string.Format("Error testing connection to web service at \"{0}\":\r\n{1}", url, ex);
+                if (throwExceptions)
+                {
+                    throw new Exception(info, ex);
+                }
                 return false;
             }
 
@@ -495,7 +499,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
+                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
                 return ipAdrTmpIsValid;
             }
             catch (Exception)
@@ -620,7 +624,7 @@ namespace Dorrivan.Tools.Common
                                         Type e = destPi.PropertyType.GetElementType();
                                         Object o = null;
 
-                                        if (e != null && e.Name == "String")
+                                        if (e != null && (e.Name == "String" || e.IsValueType))
                                         {
                                             tlaClone.SetValue(tla.GetValue(z), z);
                                         }
@@ -766,6 +770,7 @@ namespace Dorrivan.Tools.Common
                 {
                     if (Directory.Exists(d))
                     {
+                        path = Path.GetFullPath(path);
                         Directory.SetCurrentDirectory(d);
                     }
                     else

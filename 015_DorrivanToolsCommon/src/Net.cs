@@ -20,8 +20,8 @@ namespace Dorrivan.Tools.Common
             try
             {
                 List<string> liste = new List<string>();
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration where IPEnabled = 1");
-                ManagementObjectCollection objects = searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration where IPEnabled = 1");
+                using ManagementObjectCollection objects = searcher.Get();
                 foreach (ManagementObject obj in objects)
                 {
                     object val = obj["MacAddress"];
@@ -47,7 +47,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
+                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
                 return ipAdrTmpIsValid;
             }
             catch (Exception)
@@ -77,11 +77,11 @@ namespace Dorrivan.Tools.Common
             try
             {
                 List<string> liste = new List<string>();
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration where IPEnabled = 1");
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_NetworkAdapterConfiguration where IPEnabled = 1");
 
                 // Anzahl IP-Adressen pr Karte max. 2
 
-                ManagementObjectCollection objects = searcher.Get();
+                using ManagementObjectCollection objects = searcher.Get();
 
                 foreach (ManagementObject obj in objects)
                 {
@@ -120,7 +120,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
 
                 PingReply reply = pingSender.Send(hostOrIpAddr, timeoutMillisec);
                 if (reply == null)

@@ -44,7 +44,7 @@ namespace Dorrivan.Tools.Common
                 // OS: Win7 x64 Us_ser (non Admin)
                 // VS2013 started Release  with main(cmdline) is non Admin runAs Administrator
 
-                WindowsIdentity wi = WindowsIdentity.GetCurrent();
+                using WindowsIdentity wi = WindowsIdentity.GetCurrent();
 
                 if (wi == null)
                     throw new Exception("System.Security.Principal.WindowsIdentity.GetCurrent() returned NULL");
@@ -74,7 +74,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                WindowsIdentity wi = WindowsIdentity.GetCurrent();
+                using WindowsIdentity wi = WindowsIdentity.GetCurrent();
 
                 if (wi == null)
                     throw new Exception("System.Security.Principal.WindowsIdentity.GetCurrent() returned NULL");

@@ -29,6 +29,8 @@ namespace Dorrivan.Tools.Common
             {
                 _serviceName = null;
             }
+            foreach (ServiceController service in services)
+                service.Dispose();
         }
 
         public bool? CanStart()
@@ -38,10 +40,10 @@ namespace Dorrivan.Tools.Common
             {
                 if (_serviceName == null)
                     return false;
-                ServiceController myService = new ServiceController(_serviceName);
+                using ServiceController myService = new ServiceController(_serviceName);
                 myService.Refresh();
 
-                if (myService.Status == ServiceControllerStatus.Paused || myService.Status == ServiceControllerStatus.Stopped)
+                if (myService.Status == ServiceControllerStatus.Stopped)
                     return true;
 
                 return false;
@@ -65,7 +67,7 @@ namespace Dorrivan.Tools.Common
                 if (_serviceName == null)
                     return false;
 
-                ServiceController myService = new ServiceController(_serviceName);
+                using ServiceController myService = new ServiceController(_serviceName);
                 myService.Refresh();
 
                 if (myService.Status == ServiceControllerStatus.Running)
@@ -92,7 +94,7 @@ namespace Dorrivan.Tools.Common
                         _loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " _serviceName is NULL");
                     return -2;
                 }
-                ServiceController myService = new ServiceController(_serviceName);
+                using ServiceController myService = new ServiceController(_serviceName);
                 if (myService.Status != ServiceControllerStatus.Stopped)
                 {
                     if (_loggingService != null)
@@ -101,7 +103,7 @@ namespace Dorrivan.Tools.Common
                 }
                 int cnt = 0;
                 myService.Start();
-                while (myService.Status == ServiceControllerStatus.Stopped)
+                while (myService.Status != ServiceControllerStatus.Running)
                 {
                     System.Threading.Thread.Sleep(1000);
                     myService.Refresh();
@@ -137,7 +139,7 @@ namespace Dorrivan.Tools.Common
                     return -2;
                 }
 
-                ServiceController myService = new ServiceController(_serviceName);
+                using ServiceController myService = new ServiceController(_serviceName);
                 if (myService.Status != ServiceControllerStatus.Running)
                 {
                     if (_loggingService != null)
@@ -146,7 +148,7 @@ namespace Dorrivan.Tools.Common
                 }
                 int cnt = 0;
                 myService.Stop();
-                while (myService.Status == ServiceControllerStatus.Running)
+                while (myService.Status != ServiceControllerStatus.Stopped)
                 {
                     System.Threading.Thread.Sleep(1000);
                     myService.Refresh();
