@@ -213,8 +213,8 @@ namespace Dorrivan.Tests
                 Assert.StartsWith("202", c.Cmd("SITE CHMOD 777 c.txt"));
                 Assert.StartsWith("500", c.Cmd("FOO"));
                 Assert.StartsWith("502", c.Cmd("NLST"));
-                Assert.StartsWith("226", c.Cmd("ABOR"));
-                Assert.StartsWith("426", c.Read());
+                Assert.StartsWith("426", c.Cmd("ABOR"));   // transfer aborted, then the data connection closed
+                Assert.StartsWith("226", c.Read());
                 Assert.StartsWith("221", c.Cmd("QUIT"));
                 Assert.Null(c.Read());
             }

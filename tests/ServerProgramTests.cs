@@ -62,6 +62,43 @@ namespace Dorrivan.Tests
         }
 
         [Fact]
+        public void Broadcast_ReachesTheOtherGui_WhenOneHasGone()
+        {
+            using (var p = new ServerProgram(false))
+            {
+                var gone = p.Connect(new Callback());
+                Assert.Equal(0, gone.RegisterClient("MontageGui 00-11-22-33-44-55"));
+                var cb = new Callback();
+                var c = p.Connect(cb);
+                Assert.Equal(0, c.RegisterClient(Gui));
+                gone.Abort();
+
+                Assert.Equal(0, c.AddFtpSite(new FtpSite { IpAddr = "127.0.0.1", TcpPort = FreePort() }));
+                Assert.True(cb.WaitFor("IndUpdateServerDataChanged", null));
+                // die verschwundene GUI ist abgemeldet: eine neue ihres Typs wird angenommen
+                Assert.Equal(0, p.Connect(new Callback()).RegisterClient("MontageGui AA-BB-CC-DD-EE-FF"));
+            }
+        }
+
+        [Fact]
+        public void StartService_AfterAFailedStart_OpensANewHost()
+        {
+            var busy = new TcpListener(IPAddress.Loopback, 0);
+            busy.Start();
+            try
+            {
+                var vm = new MainViewModel(null);
+                Assert.Null(WcfFtpHosting.StartService(null, vm, "127.0.0.1:" + ((IPEndPoint)busy.LocalEndpoint).Port, false));
+                Assert.Equal(CommunicationState.Opened, WcfFtpHosting.StartService(null, vm, "127.0.0.1:" + FreePort(), false)?.State);
+            }
+            finally
+            {
+                busy.Stop();
+                WcfFtpHosting.StopService();
+            }
+        }
+
+        [Fact]
         public void FtpSites_AddUpdateStartStopDelete_AreSaved()
         {
             using (var p = new ServerProgram(false))
@@ -299,7 +336,7 @@ namespace Dorrivan.Tests
 
             public ServerServiceContractClient Connect(Callback cb)
             {
-                var binding = new NetTcpBinding(SecurityMode.None, true) { MaxReceivedMessageSize = 1 << 22 };
+                var binding = new NetTcpBinding(SecurityMode.Transport, true) { MaxReceivedMessageSize = 1 << 22 };
                 var client = new ServerServiceContractClient(new InstanceContext(cb), binding, new EndpointAddress("net.tcp://127.0.0.1:" + WcfPort + "/IServerServiceContract"));
                 client.InnerDuplexChannel.OperationTimeout = TimeSpan.FromMilliseconds(Wait);
                 _clients.Add(client);

@@ -93,6 +93,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndCommonInformation(string context, string description, int level)
         {
+            int retVal = 0; // alles ok
             try
             {
 
@@ -113,12 +114,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -144,6 +146,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndServerIsFinishing()
         {
+            int retVal = 0; // alles ok
             try
             {
 
@@ -159,12 +162,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -176,6 +180,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndServerIsRunning()
         {
+            int retVal = 0; // alles ok
             try
             {
 
@@ -192,12 +197,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -209,6 +215,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndUpdateAccountDataChanged(Account account)
         {
+            int retVal = 0; // alles ok
             try
             {
                 lock (_listWcfClients)
@@ -223,12 +230,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -239,6 +247,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndUpdateClientConnectionDataChanged(ClientConnection cc, bool connect)
         {
+            int retVal = 0; // alles ok
             try
             {
                 
@@ -254,12 +263,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -270,6 +280,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndUpdateFtpSiteDataChanged(FtpSite ftpSite)
         {
+            int retVal = 0; // alles ok
             try
             {
                 lock (_listWcfClients)
@@ -284,12 +295,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -300,6 +312,7 @@ namespace Dorrivan.WcfHosting.Clients
 
         public int IndUpdateServerDataChanged(FtpServer.Server s)
         {
+            int retVal = 0; // alles ok
             try
             {
 
@@ -315,12 +328,13 @@ namespace Dorrivan.WcfHosting.Clients
                         catch (Exception ex)
                         {
                             _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
-                            return -2;
+                            _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
+                            retVal = -2;
                         }
                     }
                 }
 
-                return 0; // alles ok
+                return retVal;
             }
             catch (Exception ex)
             {

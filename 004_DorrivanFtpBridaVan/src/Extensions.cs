@@ -289,6 +289,7 @@ using Dorrivan.C45LogAnalyzer;
                         typeof(Extensions), 
                         MethodBase.GetCurrentMethod().Name + ": CommunicationServiceClient.Open() failed (" + exOpen.Message + ")");
 
+                    client.Abort();
                     return 1;
                 }
 
@@ -300,7 +301,7 @@ using Dorrivan.C45LogAnalyzer;
             catch (Exception ex)
             {
                 loggingService.Error(typeof(Extensions), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
-                client?.Close();
+                client?.Abort();
                 return -1;
             }
         }

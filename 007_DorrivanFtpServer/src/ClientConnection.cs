@@ -31,7 +31,8 @@ namespace Dorrivan.FtpServer
 
     private int? _dataPortModeAktiv;
 
-    private int? _dataTransferRestartPos;
+    private long? _dataTransferRestartPos;
+    private IAsyncResult _graphFileCheck; // Auswertung des vorigen Datenblocks einer Grafikdatei
 
     private EDataType _dataType;
 
@@ -630,7 +631,7 @@ namespace Dorrivan.FtpServer
       }
     }
 
-    public int SetDataTransferRestartPos(int dataTransferRestartPos)
+    public int SetDataTransferRestartPos(long dataTransferRestartPos)
     {
       try
       {
@@ -763,7 +764,11 @@ namespace Dorrivan.FtpServer
     {
       try
       {
-        if (_tcpClientDataCh != null) throw new Exception("_tcpClientDataCh is NOT NULL");
+        if (_tcpClientDataCh != null)
+        {
+          _passivListener?.EndAcceptTcpClient(result).Close();
+          throw new Exception("_tcpClientDataCh is NOT NULL");
+        }
 
         if (_passivListener != null)
         {
@@ -1015,7 +1020,8 @@ namespace Dorrivan.FtpServer
         //	Initiate the asychronous call: parameters are both arguments for the async call
         //	and may be used to capture the state of the operation for use by the
         //	coordinating thread in later calls.  
-        IAsyncResult res = asyncCaller.BeginInvoke(currentData, cnt, pathPrgFile, null, null);
+        _graphFileCheck?.AsyncWaitHandle.WaitOne(); // die Datenblöcke nacheinander und in ihrer Reihenfolge auswerten
+        IAsyncResult res = _graphFileCheck = asyncCaller.BeginInvoke(currentData, cnt, pathPrgFile, null, null);
 
         Thread.Sleep(0);
 

@@ -64,11 +64,11 @@ namespace Dorrivan.FtpServer
 			{
 				throw new Exception("GetAppenders() failed");
 			}
-			if(!(appenders[0] is FileAppender))
+			if(!(Array.Find(appenders, a => a is FileAppender) is FileAppender fileAppender))
 			{
-				throw new Exception("appenders[0] isn't FileAppender");
+				throw new Exception("no FileAppender");
 			}
-			_filePath = (appenders[0] as FileAppender).File;
+			_filePath = fileAppender.File;
 		}
 
 		private int DeleteFiles(string dir, DateTime olderThan, string wildCards)

@@ -47,6 +47,7 @@ using Dorrivan.Services.CommonInterfaces;
                   mutex=Mutex.OpenExisting(guid);
 
 	              //As we could open the mutex already another instance is alive
+                  mutex.Close();
                   mutex = null;
               }
               catch (UnauthorizedAccessException)

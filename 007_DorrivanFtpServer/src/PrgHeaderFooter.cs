@@ -29,7 +29,7 @@ namespace Dorrivan.FtpServer
 
                 if (_contentHeader.IndexOf("<130", StringComparison.Ordinal) >= 0)
                 {
-                    if (!_melaThermDevice.HasValue && GetHeaderFooterValue("<010").IndexOf("MELAtherm", StringComparison.Ordinal) >= 0)
+                    if (!_melaThermDevice.HasValue && GetHeaderFooterValue("<010")?.IndexOf("MELAtherm", StringComparison.Ordinal) >= 0)
                     {
                         _melaThermDevice = true;
                     }

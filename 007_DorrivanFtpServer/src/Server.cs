@@ -546,7 +546,7 @@ namespace Dorrivan.FtpServer
             try
             {
                 var ser = new DataContractSerializer(typeof(Server));
-                var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+                using var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 using (XmlWriter w = XmlWriter.Create(fs))
                 {
                     ser.WriteObject(w, s);

@@ -37,11 +37,11 @@ namespace Dorrivan.Services.LoggingService
                         throw new Exception("GetAppenders() failed");
                     }
 
-                    if (appenders[0] as log4net.Appender.FileAppender == null)
+                    FileAppender appenderFile = Array.Find(appenders, a => a is FileAppender) as FileAppender;
+                    if (appenderFile == null)
                     {
-                        throw new Exception("appenders[0] isn't FileAppender");
+                        throw new Exception("no FileAppender");
                     }
-                    FileAppender appenderFile = (appenders[0] as FileAppender);
                     return appenderFile.File;
                 }
                 catch (Exception)

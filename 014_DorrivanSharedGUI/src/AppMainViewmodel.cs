@@ -436,7 +436,7 @@ namespace Dorrivan.SharedGUI
                 {
                     // nach 10s muss der Inferface-Client neu instanziiert werden
                     // (Hintergrund: InnerChannel gehst dann in ClientChannelAbortState oder ClientChannelFaultedState)
-                    NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.None, true);
+                    NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.Transport, true);
                     tcpBinding.MaxReceivedMessageSize = _maxWcfMsgBufferSize;
                     sscc = new SRefFtpServer.ServerServiceContractClient(_instanceContext,
                                                                                 tcpBinding,

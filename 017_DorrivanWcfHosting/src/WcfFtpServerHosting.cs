@@ -48,7 +48,7 @@ namespace Dorrivan.WcfHosting
                 //*****   IMPORTANT: WCF Namespace and class name must match with Proxy exactly 
                 //              must also be read as non remote configured capable Server!!!!
                 //****************
-                NetTcpBinding nettcpbind = new NetTcpBinding(SecurityMode.None, true);
+                NetTcpBinding nettcpbind = new NetTcpBinding(SecurityMode.Transport, true);
                 _serviceHost.AddServiceEndpoint(typeof(IServerServiceContract), nettcpbind, "net.tcp://" + ipAddrHostFtpServer + "/IServerServiceContract");
 
                 _serviceHost.Faulted += new EventHandler(_serviceHost_Faulted);
@@ -74,6 +74,8 @@ namespace Dorrivan.WcfHosting
             {
                 if(null != _loggingService)
                     _loggingService.Error(typeof(WcfFtpHosting), MethodBase.GetCurrentMethod().Name + " " + e.Message);
+                _serviceHost?.Abort();
+                _serviceHost = null;
                 return null; ;
 
             }

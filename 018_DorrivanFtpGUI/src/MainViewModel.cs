@@ -999,7 +999,7 @@ namespace Dorrivan.FtpGUI
         _maxWcfMsgBufferSize = (int)Common.GetAppConfigValue("wcfMaxReceivedMessageSize", typeof(int));
         try
         {
-          System.ServiceModel.NetTcpBinding b = new System.ServiceModel.NetTcpBinding(System.ServiceModel.SecurityMode.None, true);
+          System.ServiceModel.NetTcpBinding b = new System.ServiceModel.NetTcpBinding(System.ServiceModel.SecurityMode.Transport, true);
           b.MaxReceivedMessageSize = _maxWcfMsgBufferSize;
           _serviceContractFtpServer = new ServerServiceContractClient(_instanceContext, b, new System.ServiceModel.EndpointAddress(string.Format("net.tcp://{0}/IServerServiceContract", ipAddrFtpServer)));
         }

@@ -28,12 +28,12 @@ namespace Dorrivan.FtpServer.Commands
             {
                 base.Process(site, cc, arguments);
 
-                string response = Common.CreateResponse(Common.E_ReplyCodes.R226_ClosingDataConnection);
+                string response = Common.CreateResponse(Common.E_ReplyCodes.R426_ConnectionClosed_TransferAborted);
                 cc.SendResponse(response);
 
                 cc.CloseDataConnection();
 
-                response = Common.CreateResponse(Common.E_ReplyCodes.R426_ConnectionClosed_TransferAborted);
+                response = Common.CreateResponse(Common.E_ReplyCodes.R226_ClosingDataConnection);
                 cc.SendResponse(response);
                 return 0;
             }

@@ -29,10 +29,10 @@ namespace Dorrivan.FtpServer.Commands
                 base.Process(site, cc, arguments);
 
                 string response = null;
-                int pos = 0;
+                long pos = 0;
                 try
                 {
-                    pos = System.Convert.ToInt32(arguments);
+                    pos = System.Convert.ToInt64(arguments);
                     cc.SetDataTransferRestartPos(pos);
                     response = "350 Restart at " + arguments;
                     cc.SendResponse(response);

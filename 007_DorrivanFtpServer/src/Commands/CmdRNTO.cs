@@ -40,7 +40,7 @@ namespace Dorrivan.FtpServer.Commands
                 {
                     if (site.FtpProcessRenameFile(cc, _oldFileName, arguments, out sInfo) != 0)
                     {
-                        response = Common.CreateResponse(Common.E_ReplyCodes.R500_SyntaxError_CommandUnrecognized) + " [" + sInfo + "]";
+                        response = Common.CreateResponse(Common.E_ReplyCodes.R550_RequestedActionNotTaken_LocalErrorInProcessing) + " [" + sInfo + "]";
                     }
                     else
                     {

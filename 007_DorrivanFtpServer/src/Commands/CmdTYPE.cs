@@ -38,7 +38,7 @@ namespace Dorrivan.FtpServer.Commands
 
                 ClientConnection.EDataType? type = null;
 
-				switch(arguments)
+				switch(arguments?.Split(' ')[0].ToUpper())
 				{
 					case "I":
                         type = ClientConnection.EDataType.TypeI;
