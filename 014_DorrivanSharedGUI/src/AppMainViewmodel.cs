@@ -234,7 +234,7 @@ namespace Dorrivan.SharedGUI
                 // appDir and the file name directly, so it relies on that trailing backslash.
                 if (!String.IsNullOrEmpty(installdir)) // muss überschrieben werden, weil bei ServiceApp in InitIpc angegeben
                 {
-                    installdir = installdir.Replace('"', ' ').TrimEnd('\\') + "\\";
+                    installdir = installdir.Replace("\"", string.Empty).TrimEnd('\\') + "\\";
                     appDir = installdir;
                 }
 
@@ -438,6 +438,7 @@ namespace Dorrivan.SharedGUI
                     // (Hintergrund: InnerChannel gehst dann in ClientChannelAbortState oder ClientChannelFaultedState)
                     NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.Transport, true);
                     tcpBinding.MaxReceivedMessageSize = _maxWcfMsgBufferSize;
+                    sscc.Abort();
                     sscc = new SRefFtpServer.ServerServiceContractClient(_instanceContext,
                                                                                 tcpBinding,
                                                                                 new EndpointAddress(String.Format(Common.FormatStringClientServiceContractUrl, _wcfServerIpAddr)));

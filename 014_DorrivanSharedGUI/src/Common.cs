@@ -206,7 +206,7 @@ namespace Dorrivan.SharedGUI
             {
                 XmlDocument xDoc = LoadConfigDocument(configPath);
                 foreach (XmlNode item in xDoc.SelectSingleNode("//appSettings").ChildNodes)
-                    if (item.Attributes["key"].Value == appSettingsKey)
+                    if (item.Attributes?["key"]?.Value == appSettingsKey) // Kommentare haben keine Attribute
                     {
                         item.Attributes["value"].Value = (string)value;
                         break;

@@ -2,7 +2,7 @@
  * Runs a shared wait window on its own STA thread with its own dispatcher, so it stays responsive
  * while the caller's thread is busy. Init must come first with active true: it starts the thread
  * once, creates WaitWin there and blocks until the window exists. While inactive, every other
- * method returns at once. BeginDisplay copies the owner's bounds and a message into the window,
+ * method but Exit returns at once. BeginDisplay copies the owner's bounds and a message into the window,
  * EndDisplay sets the message to null, and Exit closes the window and ends its dispatcher.
  */
 using System;
@@ -18,8 +18,8 @@ namespace Dorrivan.SharedGUI
         private delegate void RefreshDelegate();
 
         /// <summary>
-        /// Set by Init; while it is false, every public method except Init and Refresh returns
-        /// immediately.
+        /// Set by Init; while it is false, every public method except Init, Refresh and Exit (once
+        /// the thread runs) returns immediately.
         /// </summary>
         private static bool _active;
         private static Thread _thread;
@@ -89,7 +89,7 @@ namespace Dorrivan.SharedGUI
 
         public static void Exit()
         {
-            if (!_active)
+            if (!_active && _thread == null)
                 return;
 
             try

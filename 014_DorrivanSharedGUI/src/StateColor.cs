@@ -48,11 +48,10 @@ namespace Dorrivan.SharedGUI
                 return _fgColor;
             }
 
-            // FgColor and Blinking raise no change notification, so a bound view sees a new value
-            // only when it reads the property again.
             set
             {
                 _fgColor = value;
+                NotifyChanged(m => FgColor);
             }
         }
 
@@ -67,6 +66,7 @@ namespace Dorrivan.SharedGUI
             set
             {
                 _blinking = value;
+                NotifyChanged(m => Blinking);
             }
         }
 

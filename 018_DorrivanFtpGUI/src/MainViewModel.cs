@@ -738,6 +738,8 @@ namespace Dorrivan.FtpGUI
       catch (Exception ex)
       {
         _loggingService.Error(GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
+        _serviceContractFtpServer?.Abort();
+        _serviceContractFtpServer = null;
         return -1;
       }
     }
@@ -1003,9 +1005,9 @@ namespace Dorrivan.FtpGUI
           b.MaxReceivedMessageSize = _maxWcfMsgBufferSize;
           _serviceContractFtpServer = new ServerServiceContractClient(_instanceContext, b, new System.ServiceModel.EndpointAddress(string.Format("net.tcp://{0}/IServerServiceContract", ipAddrFtpServer)));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+          _loggingService.Error(GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
         }
 
         _logfilePath = _loggingService.FileAppenderFilePath;
@@ -1689,7 +1691,7 @@ namespace Dorrivan.FtpGUI
         }
 
         s = SrvReadFtpSiteData(vms.RefSite.Id);
-        vms.RefSite.IsRunning = s.IsRunning;
+        if (s != null) vms.RefSite.IsRunning = s.IsRunning;
 
         vms.NotifyChanged(m => vms.PossibleProcessText);
       }

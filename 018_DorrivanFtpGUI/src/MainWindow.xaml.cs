@@ -114,11 +114,10 @@ using System.Timers;
         public int ShutDownApplication(string additionalMsgText)
         {
             // A call from another thread is run again, synchronously, on the GUI thread through
-            // the Dispatcher; this caller then gets 0 whatever the inner call returned.
+            // the Dispatcher; this caller then gets what the inner call returned.
             if(!Dispatcher.CheckAccess()) // In anderem Threaad als im Gui-Thread aufgerufen -> im GUI-Thread agieren
             {
-                Dispatcher.Invoke(DispatcherPriority .Normal  , new Func<string, int>(ShutDownApplication), additionalMsgText );
-                return 0;
+                return (int)Dispatcher.Invoke(DispatcherPriority .Normal  , new Func<string, int>(ShutDownApplication), additionalMsgText );
             }
 
             try

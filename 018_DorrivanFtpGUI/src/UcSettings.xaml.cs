@@ -126,8 +126,15 @@ namespace Dorrivan.FtpGUI
           _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        _loggingService.Error(this.GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
+        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
+        MessageBox.Show(
+                App.MLProv.GetValue("Allgemein", "AenderungDerzeitNichtMoeglich"),
+                App.MLProv.GetValue("Allgemein", "Titel"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
       }
     }
 
@@ -253,10 +260,11 @@ namespace Dorrivan.FtpGUI
         // The site is looked up by the clone's site id, so in Add mode the new account goes to
         // whichever site is selected in the clone.
         FtpSite site = _vmMain.FtpServer.GetFtpSite(_vmSettings.AccountClone.RefSite.Id);
+        int iRet = 0;
         if (_vmSettings.ModeUser == VmSettings.EModeObject.Add)
         {
           site.AddAccount(_vmSettings.AccountClone.RefAccount);
-          _vmMain.SrvUpdateFtpSite(site);
+          iRet = _vmMain.SrvUpdateFtpSite(site);
         }
         else
         {
@@ -280,23 +288,39 @@ namespace Dorrivan.FtpGUI
             // to a different site, that site is passed along with the account.
             if (siteIdCurrent == siteIdClone)
             {
-              _vmMain.SrvUpdateUserAccount(null, _vmSettings.AccountClone);
+              iRet = _vmMain.SrvUpdateUserAccount(null, _vmSettings.AccountClone);
             }
             else
             {
-              _vmMain.SrvUpdateUserAccount(_vmSettings.AccountClone.RefSite, _vmSettings.AccountClone);
+              iRet = _vmMain.SrvUpdateUserAccount(_vmSettings.AccountClone.RefSite, _vmSettings.AccountClone);
             }
           }
         }
 
         // Reached after add, update, or the connected-user warning, so the grid is reloaded and
-        // edit mode ends in every case that passes validation.
+        // edit mode ends in every case that passes validation; a failed save is reported.
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         _vmSettings.AccountClone = null;
         _vmSettings.ModeUser = null;
+        if (iRet != 0)
+        {
+          MessageBox.Show(
+                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
+                App.MLProv.GetValue("Allgemein", "Titel"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        _loggingService.Error(this.GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
+        _vmSettings.CancelEditAccount();
+        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
+        MessageBox.Show(
+                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
+                App.MLProv.GetValue("Allgemein", "Titel"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
       }
     }
 
@@ -324,9 +348,10 @@ namespace Dorrivan.FtpGUI
         // checkbox: Wert kommt nicht ans Ziel. Ausserdem Updatenotification aufrufen
         cbAutoStart.GetBindingExpression(CheckBox.IsCheckedProperty).UpdateSource();
 
+        int iRet = 0;
         if (_vmSettings.ModeFtpSite == VmSettings.EModeObject.Add)
         {
-          _vmMain.SrvAddFtpSite(_vmSettings.SiteClone);
+          iRet = _vmMain.SrvAddFtpSite(_vmSettings.SiteClone);
         }
         else if (_vmSettings.ModeFtpSite == VmSettings.EModeObject.Edit)
         {
@@ -348,17 +373,33 @@ namespace Dorrivan.FtpGUI
             // same object is sent to the server. Other view models holding that reference
             // therefore see the new values.
             Common.CloneObjectPropertyValues(_vmSettings.SiteClone, _vmSettings.CurrentSite.RefSite);
-            _vmMain.SrvUpdateFtpSite(_vmSettings.CurrentSite.RefSite);
+            iRet = _vmMain.SrvUpdateFtpSite(_vmSettings.CurrentSite.RefSite);
           }
         }
 
         // The mode is cleared and the data re-read after add, update or the running-site warning
-        // alike.
+        // alike; a failed save is reported.
         _vmSettings.ModeFtpSite = null;
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
+        if (iRet != 0)
+        {
+          MessageBox.Show(
+                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
+                App.MLProv.GetValue("Allgemein", "Titel"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        _loggingService.Error(this.GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
+        _vmSettings.CancelEditSite();
+        _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
+        MessageBox.Show(
+                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
+                App.MLProv.GetValue("Allgemein", "Titel"),
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
       }
     }
 
@@ -403,7 +444,7 @@ namespace Dorrivan.FtpGUI
           string newFolder = null;
           if (winOsVersion >= WinOS.EWinOS.Win7)
           {
-            Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog();
+            using Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog();
             dlg.IsFolderPicker = true;
             dlg.Title = strHeader;
             dlg.Multiselect = false;
@@ -415,7 +456,7 @@ namespace Dorrivan.FtpGUI
           }
           else
           {
-            System.Windows.Forms.FolderBrowserDialog dlgFolder = new System.Windows.Forms.FolderBrowserDialog();
+            using System.Windows.Forms.FolderBrowserDialog dlgFolder = new System.Windows.Forms.FolderBrowserDialog();
             dlgFolder.ShowNewFolderButton = true;
             dlgFolder.Description = strHeader;
 

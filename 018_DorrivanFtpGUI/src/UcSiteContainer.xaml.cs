@@ -72,8 +72,9 @@ namespace Dorrivan.FtpGUI
 
                 return 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logging.Error(GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                 return -1;
             }
         }
@@ -85,8 +86,9 @@ namespace Dorrivan.FtpGUI
                 return;
             }
 
-            // The subscription happens at load time, and the grid is filled immediately so it does
-            // not wait for the first change notification.
+            // The subscription happens at load time (once, however often the control is loaded), and
+            // the grid is filled immediately so it does not wait for the first change notification.
+            _mainVm.PropertyChanged -= this._mainVm_PropertyChanged;
             _mainVm.PropertyChanged += this._mainVm_PropertyChanged;
             ResetContainerItems();
         }

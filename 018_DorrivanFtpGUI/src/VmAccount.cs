@@ -50,11 +50,12 @@ namespace Dorrivan.FtpGUI
             get { return this._account.RuntimeDevicePrgState; }
             set
             {
-                // Writes through to the wrapped account. Besides PrgState, only ProgramStateBrush
-                // is announced as changed.
+                // Writes through to the wrapped account. Besides PrgState, both brushes are
+                // announced as changed.
                 this._account.RuntimeDevicePrgState = value;
                 NotifyChanged(m => this.PrgState);
                 NotifyChanged(m => this.ProgramStateBrush);
+                NotifyChanged(m => this.ProgramStateTextBrush);
             }
         }
 

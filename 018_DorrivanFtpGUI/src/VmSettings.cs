@@ -245,7 +245,7 @@ namespace Dorrivan.FtpGUI
         {
             try
             {
-                _accountClone = null;
+                AccountClone = null;
                 ModeUser = null;
             }
             catch (Exception)

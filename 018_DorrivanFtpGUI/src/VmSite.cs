@@ -34,10 +34,14 @@ namespace Dorrivan.FtpGUI
             get { return _site; }
             set
             {
+                if (_site != null) _site.PropertyChanged -= _site_PropertyChanged;
                 _site = value;
-                // IpAndPort is derived from the site, so it is announced together with RefSite.
+                if (_site != null) _site.PropertyChanged += _site_PropertyChanged;
+                // The derived texts are announced together with RefSite.
                 NotifyChanged(m => RefSite);
                 NotifyChanged(m => IpAndPort);
+                NotifyChanged(m => PossibleProcessText);
+                NotifyChanged(m => SindDorrivanUserReferenziert);
             }
         }
 
