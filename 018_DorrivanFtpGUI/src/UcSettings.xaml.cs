@@ -302,25 +302,14 @@ namespace Dorrivan.FtpGUI
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
         _vmSettings.AccountClone = null;
         _vmSettings.ModeUser = null;
-        if (iRet != 0)
-        {
-          MessageBox.Show(
-                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
-                App.MLProv.GetValue("Allgemein", "Titel"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
-        }
+        if (iRet != 0) ShowSaveFailed();
       }
       catch (Exception ex)
       {
         _loggingService.Error(this.GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
         _vmSettings.CancelEditAccount();
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
-        MessageBox.Show(
-                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
-                App.MLProv.GetValue("Allgemein", "Titel"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
+        ShowSaveFailed();
       }
     }
 
@@ -381,26 +370,24 @@ namespace Dorrivan.FtpGUI
         // alike; a failed save is reported.
         _vmSettings.ModeFtpSite = null;
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
-        if (iRet != 0)
-        {
-          MessageBox.Show(
-                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
-                App.MLProv.GetValue("Allgemein", "Titel"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
-        }
+        if (iRet != 0) ShowSaveFailed();
       }
       catch (Exception ex)
       {
         _loggingService.Error(this.GetType(), MethodBase.GetCurrentMethod().Name + " " + ex.Message);
         _vmSettings.CancelEditSite();
         _vmMain.SrvReadFtpServerDataAndCreateSiteVMs(false);
-        MessageBox.Show(
-                App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
-                App.MLProv.GetValue("Allgemein", "Titel"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Warning);
+        ShowSaveFailed();
       }
+    }
+
+    private static void ShowSaveFailed()
+    {
+      MessageBox.Show(
+          App.MLProv.GetValue("Allgemein", "FehlerSpeichern"),
+          App.MLProv.GetValue("Allgemein", "Titel"),
+          MessageBoxButton.OK,
+          MessageBoxImage.Warning);
     }
 
     private void RefreshSrvIpAddr_Click(object sender, RoutedEventArgs e)
