@@ -29,7 +29,7 @@ namespace Dorrivan.Tests
             var mlp = new MultiLanguageProvider(Path.Combine(root, "018_DorrivanFtpGUI", "src", "Languages"), code);
             Assert.Equal(culture, mlp.CurrentCulture.Name);
 
-            var asked = new[] { "014_DorrivanSharedGUI", "018_DorrivanFtpGUI" }
+            var asked = new[] { "Dorrivan.SharedGUI", "018_DorrivanFtpGUI" }
                 .SelectMany(p => Directory.GetFiles(Path.Combine(root, p), "*.cs", SearchOption.AllDirectories))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "GetValue\\(\"([^\"]+)\", *\"([^\"]+)\"\\)").Cast<Match>())
                 .Select(m => m.Groups[1].Value + "/" + m.Groups[2].Value)
