@@ -26,10 +26,10 @@ namespace Dorrivan.Tests
         public void LanguageFile_HoldsEveryTextTheProgramAsksFor(string code, string culture)
         {
             string root = RepoRoot();
-            var mlp = new MultiLanguageProvider(Path.Combine(root, "018_DorrivanFtpGUI", "src", "Languages"), code);
+            var mlp = new MultiLanguageProvider(Path.Combine(root, "Dorrivan.FtpGUI", "Languages"), code);
             Assert.Equal(culture, mlp.CurrentCulture.Name);
 
-            var asked = new[] { "Dorrivan.SharedGUI", "018_DorrivanFtpGUI" }
+            var asked = new[] { "Dorrivan.SharedGUI", "Dorrivan.FtpGUI" }
                 .SelectMany(p => Directory.GetFiles(Path.Combine(root, p), "*.cs", SearchOption.AllDirectories))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "GetValue\\(\"([^\"]+)\", *\"([^\"]+)\"\\)").Cast<Match>())
                 .Select(m => m.Groups[1].Value + "/" + m.Groups[2].Value)
