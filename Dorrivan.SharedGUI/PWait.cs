@@ -143,7 +143,7 @@ namespace Dorrivan.SharedGUI
                 _thread = new Thread(() =>
                     {
                         _win = new WaitWin();
-                        _win.ProgamName = programName;
+                        _win.ProgramName = programName;
                         try
                         {
                             Dispatcher.Run();

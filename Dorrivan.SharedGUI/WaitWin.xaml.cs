@@ -1,5 +1,5 @@
 /*
- * A topmost wait window whose Message and ProgamName setters queue text updates on its dispatcher.
+ * A topmost wait window whose Message and ProgramName setters queue text updates on its dispatcher.
  * UpdateMessage shows the window for non-null text and hides it for null. Once all four O values
  * are set, it also centres itself over that area. Set the O values before sending a message, or
  * centring is skipped.
@@ -51,7 +51,7 @@ namespace Dorrivan.SharedGUI
             set { _oWidth = value; }
         }
 
-        public string ProgamName
+        public string ProgramName
         {
             set { Dispatcher.BeginInvoke(new DelegateMsg(UpdateProgramName), value); }
         }
@@ -110,7 +110,7 @@ namespace Dorrivan.SharedGUI
 
         /// <summary>
         /// This method has no thread check, so it must run on the window's thread, which the
-        /// ProgamName setter ensures.
+        /// ProgramName setter ensures.
         /// </summary>
         public int UpdateProgramName(string name)
         {
