@@ -45,8 +45,8 @@ namespace Dorrivan.SharedGUI
                 XmlDocument cfg = LoadConfigDocument(pathGuiCfg);
                 // When the file cannot be loaded, LoadConfigDocument returns null, so a missing
                 // file or a missing node ends in the catch block.
-                XmlNode menu = cfg.SelectSingleNode("//" + "add[@key='wcfIpAddrFtpServer']");
-                string ipAddr = menu.Attributes["value"].Value;
+                XmlNode ipAddrNode = cfg.SelectSingleNode("//" + "add[@key='wcfIpAddrFtpServer']");
+                string ipAddr = ipAddrNode.Attributes["value"].Value;
 
                 if (ipAddr.Contains(":"))
                 {
@@ -57,7 +57,7 @@ namespace Dorrivan.SharedGUI
                 }
                 if (newPort != null)
                     ipAddr += ":" + newPort;
-                menu.Attributes["value"].Value = ipAddr;
+                ipAddrNode.Attributes["value"].Value = ipAddr;
                 
                 // ipAddr in die GuiCfg.config eintragen
                 cfg.Save(pathGuiCfg);
