@@ -20,7 +20,7 @@ namespace Dorrivan.PremiumLogAnalyzer
 
         public PremiumLog GetPremiumLogInfo(string path, bool loadAllData)
         {
-            LogWriter.LogWriter.LogTracer.WriteMessage("Premiumprotokoll wird verarbeitet " + path, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);          
+            LogWriter.LogWriter.LogTracer.WriteMessage("Premiumprotokoll wird verarbeitet " + path, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);          
 
             PremiumLog log = new PremiumLog();
 
@@ -102,7 +102,7 @@ namespace Dorrivan.PremiumLogAnalyzer
 
         private string ReadLogContentFromFile(FileInfo file)
         {
-            LogWriter.LogWriter.LogTracer.WriteMessage("Dateiinhalt wird ermittelt" + file.ToString(), MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+            LogWriter.LogWriter.LogTracer.WriteMessage("Dateiinhalt wird ermittelt" + file.ToString(), MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
 
             try
             {
@@ -122,7 +122,7 @@ namespace Dorrivan.PremiumLogAnalyzer
             }
             catch (Exception ex)
             {
-                LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 2);
+                LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Error);
                 return "EINLESEFEHLER";
             }
         }
@@ -130,7 +130,7 @@ namespace Dorrivan.PremiumLogAnalyzer
         // Daten der Statistik eines Premiumprotokolles
         private PremiumLog GetLogData(PremiumLog log)
         {
-            LogWriter.LogWriter.LogTracer.WriteMessage("Premiumprotokolldaten werden erfasst ", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+            LogWriter.LogWriter.LogTracer.WriteMessage("Premiumprotokolldaten werden erfasst ", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
 
             bool isProtocolFromMaintenanceMode = MaintenanceModeChecker.IsProtocolFromMaintenanceMode(log.Content);
 
@@ -160,7 +160,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                 if (line.IndexOf("10 ") == 0)
                 {
                     log.DeviceName = line.Replace("10 DORRIVAN", string.Empty).Trim();
-                    LogWriter.LogWriter.LogTracer.WriteMessage("Gerät: " + log.DeviceName, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                    LogWriter.LogWriter.LogTracer.WriteMessage("Gerät: " + log.DeviceName, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                 }
 
                 // extract program protocol name
@@ -173,7 +173,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                         if (parts.Length > 1)
                         {
                             log.Program = parts[1].Trim();
-                            LogWriter.LogWriter.LogTracer.WriteMessage("Programm: " + log.Program, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                            LogWriter.LogWriter.LogTracer.WriteMessage("Programm: " + log.Program, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
 
                             bool bprogram = false;
                             log.IsRealProgram = ProgramTypeChecker.IsRealProgramTypeFromCheckSum(log.Checksum, false, out bprogram) && !isProtocolFromMaintenanceMode;
@@ -197,7 +197,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                         if (parts.Length > 1)
                         {
                             log.Date = parts[1].Trim();
-                            LogWriter.LogWriter.LogTracer.WriteMessage("Datum: " + log.Date, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                            LogWriter.LogWriter.LogTracer.WriteMessage("Datum: " + log.Date, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                         }
                         else
                         {
@@ -220,14 +220,14 @@ namespace Dorrivan.PremiumLogAnalyzer
                             {
                                 log.TotalBatches = parts[2].Trim().TrimStart('0');
                             }
-                            LogWriter.LogWriter.LogTracer.WriteMessage("Gesamtchargen: " + log.TotalBatches, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                            LogWriter.LogWriter.LogTracer.WriteMessage("Gesamtchargen: " + log.TotalBatches, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
 
                             if (log.Batch.Contains(" "))
                             {
                                 parts = log.Batch.Split(' ');
                                 log.Batch = parts[0].TrimStart('0');
 
-                                LogWriter.LogWriter.LogTracer.WriteMessage("Charge: " + log.Batch, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                                LogWriter.LogWriter.LogTracer.WriteMessage("Charge: " + log.Batch, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                             }
                         }
                     }
@@ -295,13 +295,13 @@ namespace Dorrivan.PremiumLogAnalyzer
                     if (serialpart.Length > 1)
                     {
                         log.SerialNumber = serialpart[1];
-                       LogWriter.LogWriter.LogTracer.WriteMessage("Seriennummer: " + log.SerialNumber, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                       LogWriter.LogWriter.LogTracer.WriteMessage("Seriennummer: " + log.SerialNumber, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                     // trennt ggf. noch Firmwareversion ab
                     if (log.SerialNumber.Contains(" "))
                     {
                         log.SerialNumber = log.SerialNumber.Substring(0, log.SerialNumber.IndexOf(" "));
-                        LogWriter.LogWriter.LogTracer.WriteMessage("Seriennummer: " + log.SerialNumber, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                        LogWriter.LogWriter.LogTracer.WriteMessage("Seriennummer: " + log.SerialNumber, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                 }
 
@@ -337,7 +337,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                             }
                             catch (Exception ex)
                             {
-                                LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 2);
+                                LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Error);
                             }
                         }
                     }
@@ -350,7 +350,7 @@ namespace Dorrivan.PremiumLogAnalyzer
         // Daten der Statistik eines Premiumgrafikprotokolles
         private PremiumLog GetLogGraphicData(PremiumLog log, bool loadAllData)
         {
-            LogWriter.LogWriter.LogTracer.WriteMessage("Daten aus Premiumgrafikprotokoll werden erfasst", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+            LogWriter.LogWriter.LogTracer.WriteMessage("Daten aus Premiumgrafikprotokoll werden erfasst", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
 
             // Grafikdaten abtrennen
             if (log.Content.IndexOf("<120") > 0 && log.Content.IndexOf("<135") > 0)
@@ -394,7 +394,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                     if (parts.Length > 1)
                     {
                         log.DeviceName = parts[1].Trim();
-                        LogWriter.LogWriter.LogTracer.WriteMessage("Gerät: " + log.DeviceName, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                        LogWriter.LogWriter.LogTracer.WriteMessage("Gerät: " + log.DeviceName, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                 }
 
@@ -406,7 +406,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                     if (parts.Length > 1)
                     {
                         log.Program = parts[1].Trim().Replace(Environment.NewLine, string.Empty);
-                        LogWriter.LogWriter.LogTracer.WriteMessage("Programm: " + log.Program, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                        LogWriter.LogWriter.LogTracer.WriteMessage("Programm: " + log.Program, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                 }
 
@@ -428,7 +428,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                             log.Date = log.Date.Substring(0, 3) + "0" + log.Date.Substring(3);
                         }
 
-                        LogWriter.LogWriter.LogTracer.WriteMessage("Datum: " + log.Date, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                        LogWriter.LogWriter.LogTracer.WriteMessage("Datum: " + log.Date, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                 }
 
@@ -440,7 +440,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                     if (parts.Length > 1)
                     {
                         log.Batch = parts[1].Trim().TrimStart('0').Replace(Environment.NewLine, string.Empty);
-                        LogWriter.LogWriter.LogTracer.WriteMessage("Charge: " + log.Batch, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 1);
+                        LogWriter.LogWriter.LogTracer.WriteMessage("Charge: " + log.Batch, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Info);
                     }
                 }
 
@@ -504,7 +504,7 @@ namespace Dorrivan.PremiumLogAnalyzer
                                 }
                                 catch (Exception ex)
                                 {
-                                    LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 2);
+                                    LogWriter.LogWriter.LogTracer.WriteMessage(ex.Message, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogType.Error);
                                 }
                             }
                         }
@@ -535,7 +535,7 @@ namespace Dorrivan.PremiumLogAnalyzer
             if (log.DeviceName == string.Empty && log.DeviceType == string.Empty && log.DeviceTypeShort == string.Empty)
             {
                 log.Content = "Unknown data!";
-                LogWriter.LogWriter.LogTracer.WriteMessage("unbekannte Datei", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, 0);
+                LogWriter.LogWriter.LogTracer.WriteMessage("unbekannte Datei", MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)Dorrivan.LogAnalyzer.Contracts.Interfaces.DorrivanLoggingLevelEnum.Verbose);
             }
 
             return log;
@@ -545,8 +545,7 @@ namespace Dorrivan.PremiumLogAnalyzer
         {
             byte[] encodedBytes = Encoding.GetEncoding(1252).GetBytes(utf8String);
 
-            string decodedString = Encoding.UTF8.GetString(encodedBytes);
-            return decodedString;
+            return Encoding.UTF8.GetString(encodedBytes);
         }
     }
 }
