@@ -137,7 +137,7 @@ namespace Dorrivan.MelaThermLogAnalyzer
 
                 //summary data
                 var lines = log.Content.Split(Environment.NewLine.ToCharArray());
-                for (int i = 0; i < (lines).Length; i++)
+                for (int i = 0; i < lines.Length; i++)
                 {
                     var line = lines[i];
 
@@ -194,8 +194,8 @@ namespace Dorrivan.MelaThermLogAnalyzer
                         var arrayLine = line.Split('|');
                         if (arrayLine.Length > 1)
                         {
-                            string batch = arrayLine[1].Trim();
-                            log.StartTime = batch.Replace(Environment.NewLine, string.Empty);
+                            string startTime = arrayLine[1].Trim();
+                            log.StartTime = startTime.Replace(Environment.NewLine, string.Empty);
 
                             //Trace
                             LogWriter.LogWriter.LogTracer.WriteMessage("Startzeit: " + log.StartTime, MethodBase.GetCurrentMethod().Module.Name, MethodBase.GetCurrentMethod().Name, (int)LogLevel.LogLevelInfo);
@@ -250,7 +250,7 @@ namespace Dorrivan.MelaThermLogAnalyzer
                 }
 
                 string[] lines = log.Content.Split(Environment.NewLine.ToCharArray());
-                for (var i = 0; i < (lines).Length; i++)
+                for (var i = 0; i < lines.Length; i++)
                 {
                     var line = lines[i];
 
