@@ -13,16 +13,11 @@ namespace Dorrivan.Ftp.BridaVan
     using System.ServiceModel;
     using System.ServiceModel.Channels;
     using Dorrivan.LogAnalyzer.Contracts;
-    
     using Dorrivan.Conversion;
-
-using Dorrivan.PremiumLogAnalyzer;
-
-using Dorrivan.MelaThermLogAnalyzer;
-
-using Dorrivan.ProfiLogAnalyzer;
-
-using Dorrivan.C45LogAnalyzer;
+    using Dorrivan.PremiumLogAnalyzer;
+    using Dorrivan.MelaThermLogAnalyzer;
+    using Dorrivan.ProfiLogAnalyzer;
+    using Dorrivan.C45LogAnalyzer;
 
     public static class Extensions
     {
