@@ -447,8 +447,8 @@ namespace Dorrivan.ProfiLogAnalyzer
                     }
                 }
 
-                string chargencountTiral = log.Content.Substring(log.Content.LastIndexOf("---"), log.Content.Length - log.Content.LastIndexOf("---")).Replace("-", string.Empty).Replace(Environment.NewLine, string.Empty).Trim();
-                string[] digitsonly = chargencountTiral.Split(' ');
+                string chargencountTrail = log.Content.Substring(log.Content.LastIndexOf("---"), log.Content.Length - log.Content.LastIndexOf("---")).Replace("-", string.Empty).Replace(Environment.NewLine, string.Empty).Trim();
+                string[] digitsonly = chargencountTrail.Split(' ');
 
                 if (digitsonly.Length > 1)
                 {
