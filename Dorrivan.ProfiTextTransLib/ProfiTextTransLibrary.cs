@@ -96,7 +96,7 @@ namespace Dorrivan.ProfiTextTransLib
         const char CyrillicCapitalLetterHardSign = (char)0x042A;
         const char CyrillicCapitalLetterYeru = (char)0x042B;
         const char CyrillicCapitalLetterSoftSign = (char)0x042C;
-        const char CyrillicCapitalLetterECyrillic = (char)0x042D;
+        const char CyrillicCapitalLetterE = (char)0x042D;
         const char CyrillicCapitalLetterYu = (char)0x042E;
         const char CyrillicCapitalLetterYa = (char)0x042F;
         const char LatinCapitalLetterUUmlaut = (char)0x00DC;
@@ -108,7 +108,7 @@ namespace Dorrivan.ProfiTextTransLib
         const char CyrillicSmallLetterZhe = (char)0x0436;
         const char LatinSmallLetterEszett = (char)0x00DF;
         const char CyrillicSmallLetterZe = (char)0x0437;
-        const char CyrillicSmallLetterDotlessI = (char)0x0438;
+        const char CyrillicSmallLetterI = (char)0x0438;
         const char CyrillicSmallLetterShortI = (char)0x0439;
         const char CyrillicSmallLetterKa = (char)0x043A;
         const char CyrillicSmallLetterEl = (char)0x043B;
@@ -117,7 +117,7 @@ namespace Dorrivan.ProfiTextTransLib
         const char CyrillicSmallLetterPe = (char)0x043F;
         const char CyrillicSmallLetterTe = (char)0x0442;
         const char CyrillicSmallLetterEf = (char)0x0444;
-        const char LatinSmallLetterODiaeresis2 = (char)0x00F6;
+        const char LatinSmallLetterODiaeresis = (char)0x00F6;
         const char CyrillicSmallLetterTse = (char)0x0446;
         const char CyrillicSmallLetterChe = (char)0x0447;
         const char CyrillicSmallLetterSha = (char)0x0448;
@@ -137,7 +137,6 @@ namespace Dorrivan.ProfiTextTransLib
         {
             int[] transformedValues = new int[textToTransform.Length];
             StringBuilder sb = new StringBuilder(textToTransform.Length);
-            char[] result = new char[textToTransform.Length];
 
             // What characters do we have to transform?
             // See profitext font table and asci chars that cannot be shown correctly in o:es.
@@ -420,7 +419,7 @@ namespace Dorrivan.ProfiTextTransLib
                     return CyrillicCapitalLetterSoftSign;
                 // 216= 'Ø'
                 case 216:
-                    return CyrillicCapitalLetterECyrillic;
+                    return CyrillicCapitalLetterE;
                 // 217= 'Ù'
                 case 217:
                     return CyrillicCapitalLetterYu;
@@ -459,7 +458,7 @@ namespace Dorrivan.ProfiTextTransLib
                     return LatinSmallLetterADiaeresis;
                 // 229= 'å'
                 case 229:
-                    return CyrillicSmallLetterDotlessI;
+                    return CyrillicSmallLetterI;
                 // 230= 'æ'
                 case 230:
                     return CyrillicSmallLetterShortI;
@@ -507,7 +506,7 @@ namespace Dorrivan.ProfiTextTransLib
                     return LatinSmallLetterUUmlaut;
                 // 246= 'ö'
                 case 246:
-                    return LatinSmallLetterODiaeresis2;
+                    return LatinSmallLetterODiaeresis;
                 // 247= '÷'
                 case 247:
                     return CyrillicSmallLetterYeru;
