@@ -197,8 +197,7 @@ namespace Dorrivan.FtpServer
 
 		public Account Copy()
 		{
-			Account retVal = (Account)this.MemberwiseClone();
-			return retVal;
+			return (Account)this.MemberwiseClone();
 		}
 
 		public int ResetRuntimeMemberValues(bool withIpAddr)

@@ -650,7 +650,7 @@ namespace Dorrivan.FtpServer
       FileInfo fi = null;
       FileAttributes fileAttributes;
 
-      FileStream br = null;
+      FileStream fs = null;
       BinaryWriter bw = null;
 
       try
@@ -667,8 +667,8 @@ namespace Dorrivan.FtpServer
           File.SetAttributes(path, fileAttributes);
         }
 
-        br = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-        bw = new BinaryWriter(br);
+        fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+        bw = new BinaryWriter(fs);
 
         return bw;
       }
@@ -680,10 +680,10 @@ namespace Dorrivan.FtpServer
           bw.Dispose();
         }
 
-        if (br != null)
+        if (fs != null)
         {
-          br.Close();
-          br.Dispose();
+          fs.Close();
+          fs.Dispose();
         }
 
         _loggingService.Error(GetType(), KontextInfo + MethodBase.GetCurrentMethod().Name + " " + ex.Message);
@@ -787,8 +787,8 @@ namespace Dorrivan.FtpServer
     {
       try
       {
-        var a = (byte[]) currentData;
-        string currentString = new UTF8Encoding().GetString(a, 0, cnt);
+        var data = (byte[]) currentData;
+        string currentString = new UTF8Encoding().GetString(data, 0, cnt);
 
         if (!String.IsNullOrEmpty(currentString)) ExtLogging.Info(_loggingService, GetType(), KontextInfo, currentString, null);
 
@@ -866,8 +866,7 @@ namespace Dorrivan.FtpServer
         {
           ProcessFinishProgram();
 
-          string currentSubDir = _currentSubPath;
-          CheckProtocolFile(currentSubDir);
+          CheckProtocolFile(_currentSubPath);
         }
 
         return 0;
@@ -1021,7 +1020,7 @@ namespace Dorrivan.FtpServer
         //	and may be used to capture the state of the operation for use by the
         //	coordinating thread in later calls.  
         _graphFileCheck?.AsyncWaitHandle.WaitOne(); // die Datenblöcke nacheinander und in ihrer Reihenfolge auswerten
-        IAsyncResult res = _graphFileCheck = asyncCaller.BeginInvoke(currentData, cnt, pathPrgFile, null, null);
+        _graphFileCheck = asyncCaller.BeginInvoke(currentData, cnt, pathPrgFile, null, null);
 
         Thread.Sleep(0);
 

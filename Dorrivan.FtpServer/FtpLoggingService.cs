@@ -123,9 +123,8 @@ namespace Dorrivan.FtpServer
 						wc = wc.Substring(0, delimPos + 1);
 					}
 				}
-				DateTime liDt = DateTime.Now.AddDays(-olderThanDays);
-				int number = DeleteFiles(dirName, liDt, wc + "*.log*");
-				return number;
+				DateTime olderThan = DateTime.Now.AddDays(-olderThanDays);
+				return DeleteFiles(dirName, olderThan, wc + "*.log*");
 			}
 			catch (Exception)
 			{

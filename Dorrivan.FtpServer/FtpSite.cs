@@ -309,9 +309,9 @@ namespace Dorrivan.FtpServer
             {
                 if (Server.NetworkStreamReceiveBufferSize > 0) tcpClient.ReceiveBufferSize = Server.NetworkStreamReceiveBufferSize;
                 if (Server.NetworkStreamSendBufferSize > 0) tcpClient.SendBufferSize = Server.NetworkStreamSendBufferSize;
-                if (Server.CtrlConnectionTimeourSec.HasValue && Server.CtrlConnectionTimeourSec.Value > 0)
+                if (Server.CtrlConnectionTimeoutSec.HasValue && Server.CtrlConnectionTimeoutSec.Value > 0)
                 {
-                    tcpClient.ReceiveTimeout = Server.CtrlConnectionTimeourSec.Value * 1000;
+                    tcpClient.ReceiveTimeout = Server.CtrlConnectionTimeoutSec.Value * 1000;
                 }
 
                 cc = new ClientConnection(tcpClient, this, Server.StreamEncoding, Server.ServerOwner);
@@ -360,8 +360,7 @@ namespace Dorrivan.FtpServer
                     if (cmdId == Common.E_FtpCommand.USER) SetLoggedIn(cc, false);
 
                     ftpCmd.LoggingService = Server.LoggingService;
-                    ClientConnection ccFailed = cc;
-                    int ret = ftpCmd.Process(this, cc, arguments, m => Log?.Error(GetType(), ccFailed.KontextInfo + m));
+                    int ret = ftpCmd.Process(this, cc, arguments, m => Log?.Error(GetType(), cc.KontextInfo + m));
                     if (ret < 0)
                     {
                         Log?.WarnFormat(GetType(), "{0}{1}.Process() returned: {2}", cc.KontextInfo, ftpCmd.GetType().Name, ret);

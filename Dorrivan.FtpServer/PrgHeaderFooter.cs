@@ -187,21 +187,18 @@ namespace Dorrivan.FtpServer
             {
                 var stringToAnalyse = header ? _contentHeader : _contentFooter;
 
-                string tmpString = null;
-                var position = -1;
-
                 var startPos = stringToAnalyse.IndexOf(lineId, StringComparison.Ordinal);
 
 
-                position = stringToAnalyse.IndexOf("<", startPos + 4, StringComparison.Ordinal);
+                var position = stringToAnalyse.IndexOf("<", startPos + 4, StringComparison.Ordinal);
 
-                tmpString = stringToAnalyse.Substring(startPos, position - startPos);
+                string tmpString = stringToAnalyse.Substring(startPos, position - startPos);
 
                 if (returnOnlyValueString)
                 {
-                    int posColon = tmpString.IndexOf("|", StringComparison.Ordinal);
+                    int posPipe = tmpString.IndexOf("|", StringComparison.Ordinal);
 
-                    return tmpString.Substring(posColon + 1).Trim();
+                    return tmpString.Substring(posPipe + 1).Trim();
                 }
 
                 return tmpString;

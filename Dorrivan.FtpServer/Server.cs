@@ -124,7 +124,7 @@ namespace Dorrivan.FtpServer
             set { _anzahlZusaetzlicheZeichenfuerResponses = value; }
         }
 
-        public static int? CtrlConnectionTimeourSec
+        public static int? CtrlConnectionTimeoutSec
         {
             get { return _ctlrConnectionTimeoutSec; }
         }

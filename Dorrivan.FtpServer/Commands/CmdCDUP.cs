@@ -1,5 +1,4 @@
 using System;
-using Dorrivan.FtpServer.Commands;
 
 namespace Dorrivan.FtpServer.Commands
 {

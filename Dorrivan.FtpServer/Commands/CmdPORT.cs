@@ -37,8 +37,7 @@ namespace Dorrivan.FtpServer.Commands
                     if (cc.FtpMode == null || cc.FtpMode != EFtpMode.Aktiv)
                     { cc.FtpMode = EFtpMode.Aktiv; }
 
-                    int i = (Convert.ToInt32(pn[4]) * 256 + Convert.ToInt32(pn[5]));
-                    cc.DataPortModeAktiv = i;
+                    cc.DataPortModeAktiv = Convert.ToInt32(pn[4]) * 256 + Convert.ToInt32(pn[5]);
                 }
                 catch (Exception)
                 {

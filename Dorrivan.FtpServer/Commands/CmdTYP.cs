@@ -36,8 +36,7 @@ namespace Dorrivan.FtpServer.Commands
 			{
                 base.Process(site, cc, arguments);
 
-                string response = null;
-				response = "200 Type set to " + arguments;
+                string response = "200 Type set to " + arguments;
 
 				cc.SendResponse(response);
 				return 0;
