@@ -113,7 +113,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -161,7 +161,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -196,7 +196,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -229,7 +229,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -262,7 +262,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -294,7 +294,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
@@ -327,7 +327,7 @@ namespace Dorrivan.WcfHosting.Clients
                         }
                         catch (Exception ex)
                         {
-                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message); ;
+                            _loggingService.Error(GetType(), System.Reflection.MethodBase.GetCurrentMethod().Name + " " + ex.Message);
                             _listWcfClients.RemoveAt(i--); // Client antwortet nicht mehr: aus der Liste, die übrigen erhalten die Meldung
                             retVal = -2;
                         }
