@@ -76,7 +76,7 @@ namespace Dorrivan.WcfHosting
                     _loggingService.Error(typeof(WcfFtpHosting), MethodBase.GetCurrentMethod().Name + " " + e.Message);
                 _serviceHost?.Abort();
                 _serviceHost = null;
-                return null; ;
+                return null;
 
             }
         }
