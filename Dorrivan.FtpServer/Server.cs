@@ -754,7 +754,7 @@ namespace Dorrivan.FtpServer
 
         // Summary:
         /// <summary>
-        /// liefert die ftp-site zurück, anhand der übergebenen IP + Port und speichert diese in a_ref site
+        /// liefert die ftp-site zurück, anhand der übergebenen IP + Port und speichert diese in site
         /// </summary>
         public Int32 GetFtpSite(String ipAddr, Int32 port, ref FtpSite site)
         {
