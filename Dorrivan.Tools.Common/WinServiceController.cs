@@ -18,9 +18,9 @@ namespace Dorrivan.Tools.Common
 
         private ILoggingServiceCommon _loggingService;
 
-        public WinServiceController(Object _loggingService, string serviceName)
+        public WinServiceController(Object loggingService, string serviceName)
         {
-            this._loggingService = _loggingService as ILoggingServiceCommon;
+            this._loggingService = loggingService as ILoggingServiceCommon;
             this._serviceName = serviceName;
             ServiceController[] services = ServiceController.GetServices();
 
@@ -128,22 +128,22 @@ namespace Dorrivan.Tools.Common
             }
         }
 
-        public int Stop(ILoggingServiceCommon _loggingService)
+        public int Stop(ILoggingServiceCommon loggingService)
         {
             try
             {
                 if (_serviceName == null)
                 {
-                    if (_loggingService != null)
-                        _loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " _serviceName is NULL");
+                    if (loggingService != null)
+                        loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " _serviceName is NULL");
                     return -2;
                 }
 
                 using ServiceController myService = new ServiceController(_serviceName);
                 if (myService.Status != ServiceControllerStatus.Running)
                 {
-                    if (_loggingService != null)
-                        _loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " Status != ServiceControllerStatus.Running");
+                    if (loggingService != null)
+                        loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " Status != ServiceControllerStatus.Running");
                     return -3;
                 }
                 int cnt = 0;
@@ -156,8 +156,8 @@ namespace Dorrivan.Tools.Common
 
                     if (cnt > 10)
                     {
-                        if (_loggingService != null)
-                            _loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " Timeout (10 sec)");
+                        if (loggingService != null)
+                            loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " Timeout (10 sec)");
                         return -4;
                     }
 
@@ -167,8 +167,8 @@ namespace Dorrivan.Tools.Common
             }
             catch (Exception ex)
             {
-                if (_loggingService != null)
-                    _loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " " + ex.Message);
+                if (loggingService != null)
+                    loggingService.Warn(GetType(), MethodInfo.GetCurrentMethod().Name + " " + ex.Message);
                 return -1;
             }
         }
