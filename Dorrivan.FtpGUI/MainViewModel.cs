@@ -1,7 +1,7 @@
 using Dorrivan.SharedGUI;
 using Dorrivan.SharedGUI.SRefFtpServer;
 using Dorrivan.Tools.Common;
-using Dorrivan.Wpf.Wpf;
+using Dorrivan.Wpf;
 using System;
 using System.Collections;
 using System.Collections.Generic;

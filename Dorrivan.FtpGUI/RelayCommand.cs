@@ -5,7 +5,7 @@
 using System;
 using System.Windows.Input;
 
-namespace Dorrivan.Wpf.Wpf
+namespace Dorrivan.Wpf
 {
     public class RelayCommand : ICommand
     {

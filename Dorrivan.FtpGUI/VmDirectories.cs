@@ -16,7 +16,7 @@ using Dorrivan.Services.CommonInterfaces;
 using Dorrivan.SharedGUI;
 using Dorrivan.Tools.Common;
 using Common = Dorrivan.Tools.Common.Common;
-using Dorrivan.Wpf.Wpf;
+using Dorrivan.Wpf;
 using ICommand = System.Windows.Input.ICommand;
 
 namespace Dorrivan.FtpGUI

@@ -8,7 +8,7 @@ using Dorrivan.FtpServer;
 using Dorrivan.SharedGUI;
 using Dorrivan.Tools.Common;
 using Common = Dorrivan.Tools.Common.Common;
-using Dorrivan.Wpf.Wpf;
+using Dorrivan.Wpf;
 using ICommand = System.Windows.Input.ICommand;
 
 namespace Dorrivan.FtpGUI
