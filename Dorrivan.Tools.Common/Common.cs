@@ -92,8 +92,7 @@ namespace Dorrivan.Tools.Common
             {
                 Assembly a = Assembly.GetEntryAssembly();
 
-                string v = a.GetName().Version.ToString();
-                return v;
+                return a.GetName().Version.ToString();
             }
             catch (Exception)
             {
@@ -381,12 +380,12 @@ namespace Dorrivan.Tools.Common
                 if (count < 1)
                     throw new Exception("Split() failed");
 
-                string domatszerettel = se[count - 1];
+                string processName = se[count - 1];
 
-                domatszerettel = domatszerettel.ToUpper();
-                domatszerettel = domatszerettel.Replace(".EXE", string.Empty);
+                processName = processName.ToUpper();
+                processName = processName.Replace(".EXE", string.Empty);
 
-                ps = Process.GetProcessesByName(domatszerettel);
+                ps = Process.GetProcessesByName(processName);
 
                 if (ps == null || ps.GetLength(0) == 0)
                 {
@@ -499,8 +498,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
-                return ipAdrTmpIsValid;
+                return Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
             }
             catch (Exception)
             {
@@ -753,7 +751,7 @@ namespace Dorrivan.Tools.Common
 
             try
             {
-                int retVal = 0;
+                int waitCycles = 0;
 
                 string p = Path.GetFileNameWithoutExtension(path);
                 string d = Path.GetDirectoryName(path);
@@ -802,11 +800,11 @@ namespace Dorrivan.Tools.Common
 
 
 
-                    retVal++;
+                    waitCycles++;
 
-                } while (retVal <= 10);
+                } while (waitCycles <= 10);
 
-                if (retVal > 10) //d.h. nach ca. 5sec wurde der Prozeß nicht als laufend gefunden
+                if (waitCycles > 10) //d.h. nach ca. 5sec wurde der Prozeß nicht als laufend gefunden
                 {
                     return -6;
                 }

@@ -47,8 +47,7 @@ namespace Dorrivan.Tools.Common
         {
             try
             {
-                bool ipAdrTmpIsValid = Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
-                return ipAdrTmpIsValid;
+                return Regex.IsMatch(ip, @"^\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.){3}(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)$\b");
             }
             catch (Exception)
             {
@@ -111,7 +110,7 @@ namespace Dorrivan.Tools.Common
             }
         }
 
-                /// <summary>
+        /// <summary>
         /// Ping-Node
         /// </summary>
         /// <param name="hostOrIpAddr"></param>
