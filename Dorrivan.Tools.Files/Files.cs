@@ -124,12 +124,12 @@ namespace Dorrivan.Tools.Files
       }
     }
 
-    public static int CreateByteArrayFromFileContent(ref byte[] b, string Path)
+    public static int CreateByteArrayFromFileContent(ref byte[] b, string path)
     {
       try
       {
         using (var fs
-          = File.Open(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+          = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
           b = new byte[fs.Length];
           fs.Read(b, 0, (int)fs.Length);
@@ -147,11 +147,11 @@ namespace Dorrivan.Tools.Files
     {
       try
       {
-        var files = Directory.GetFiles(dir, fileName + @add + "*" + ext);
+        var files = Directory.GetFiles(dir, fileName + add + "*" + ext);
 
         if (files.GetLength(0) == 0)
         {
-          return fileName + @add + "0";
+          return fileName + add + "0";
         }
 
         var orderedList = files.OrderByDescending(o => o.Length).ThenByDescending(o => o);
@@ -167,7 +167,7 @@ namespace Dorrivan.Tools.Files
 
         if (indexOfAdd < 0)
         {
-          return fileName + @add + "1";
+          return fileName + add + "1";
         }
 
         var zahl = lastFileNameWithoutExt.Substring(indexOfAdd + add.Length);
@@ -175,7 +175,7 @@ namespace Dorrivan.Tools.Files
         var result = Convert.ToInt32(zahl);
         result++;
 
-        return fileName + @add + result;
+        return fileName + add + result;
       }
       catch (Exception)
       {
