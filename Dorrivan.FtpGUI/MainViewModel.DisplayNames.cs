@@ -1,8 +1,7 @@
 /*
- * Declares the result values of a validation step and part of the main view model: the tab-index
- * enum and the rebuilding of a table that maps each editable property name to its display name in
- * the current language. The table is emptied and filled again in full, so it can be rebuilt
- * whenever the language changes.
+ * Part of the main view model: the rebuilding of a table that maps each editable property name to
+ * its display name in the current language. The table is emptied and filled again in full, so it
+ * can be rebuilt whenever the language changes.
  */
 namespace Dorrivan.FtpGUI
 {
@@ -25,22 +24,6 @@ namespace Dorrivan.FtpGUI
     using Dorrivan.Wpf;
 
     /// <summary>
-    /// Validation output
-    /// </summary>
-    public enum EValidationResult
-    {
-        /// <summary>
-        /// All relevant data checked
-        /// </summary>
-        Finished,
-
-        /// <summary>
-        /// Apply subfolder changes 
-        /// </summary>
-        ApplyChanges 
-    }
-
-    /// <summary>
     /// Main program logic
     /// </summary>
     public partial class MainViewModel
@@ -49,7 +32,7 @@ namespace Dorrivan.FtpGUI
         /// <summary>
         /// Display name of each editable property in the current language (key: property name).
         /// </summary>
-        private readonly Dictionary<string, string> _dislayPropertyNameTable = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _displayPropertyNameTable = new Dictionary<string, string>();
         #endregion Fields
         #region Properties
         /// <summary>
@@ -77,13 +60,13 @@ namespace Dorrivan.FtpGUI
         {
             // Clearing first removes entries for names that are no longer editable, so the table
             // always holds exactly the current editable names.
-            _dislayPropertyNameTable.Clear();
+            _displayPropertyNameTable.Clear();
             foreach (string s in this._editablePropNames)
             {
                 string txt = MLWpfBinding.GetPropName(this.PropertyProperties[s]);
                 // If the "PropNames" section has no entry for txt, the untranslated txt is stored,
                 // so every editable name still gets a display entry.
-                _dislayPropertyNameTable[s] = App.MLProv.HasValue("PropNames", txt) ? App.MLProv.GetValue("PropNames", txt) : txt;
+                _displayPropertyNameTable[s] = App.MLProv.HasValue("PropNames", txt) ? App.MLProv.GetValue("PropNames", txt) : txt;
             }
         }
         #endregion Methods
