@@ -703,7 +703,7 @@ namespace Dorrivan.FtpGUI
     {
       try
       {
-        if( WcfServiceAvailable ) return _serviceContractFtpServer.IsMELAtraceAvailable(hostname) ? (int)0 : 1;
+        if( WcfServiceAvailable ) return _serviceContractFtpServer.IsMELAtraceAvailable(hostname) ? 0 : 1;
         return 1;
       }
       catch (Exception)

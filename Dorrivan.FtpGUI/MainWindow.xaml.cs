@@ -19,7 +19,6 @@ namespace Dorrivan.FtpGUI
     using Dorrivan.SharedGUI;
     using Dorrivan.Tools.Files;
     using System.Windows.Threading;
-using System.Timers;
 
     /// <summary>
     /// Interaction logic for MainWindow.xaml

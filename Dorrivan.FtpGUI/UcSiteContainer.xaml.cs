@@ -40,10 +40,10 @@ namespace Dorrivan.FtpGUI
 
             // The scale is measured against a reference width of 500: a width of 1000 gives 2.0,
             // and a width of 250 gives 0.5.
-            _mainVm.UniFormScale = sizeInfo.NewSize.Width / 500;
+            _mainVm.UniFormScale = sizeInfo.NewSize.Width / _mainVm.BreiteMatrixView;
         }
 
-        private void InvokeResetConatiner()
+        private void InvokeResetContainer()
         {
             this.ResetContainerItems();
         }
@@ -100,7 +100,7 @@ namespace Dorrivan.FtpGUI
             {
                 // BeginInvoke queues the rebuild on the control's dispatcher rather than running
                 // it inside the change notification itself.
-                Dispatcher.BeginInvoke(new Action(InvokeResetConatiner));
+                Dispatcher.BeginInvoke(new Action(InvokeResetContainer));
             }
         }
     }
