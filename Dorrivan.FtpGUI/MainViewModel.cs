@@ -1957,7 +1957,7 @@ namespace Dorrivan.FtpGUI
           return;
         }
 
-        TestPrinizielleVerfuegbarkeitServerService(ref _serviceContractFtpServer);
+        TestPrinzipielleVerfuegbarkeitServerService(ref _serviceContractFtpServer);
         if (_wcfServiceAvailable)
         {
           iRet = SharedGUI.Common.TryRegisterByFtpServer(_loggingService, _instanceContext, _serviceContractFtpServer, App.WcfIdent);

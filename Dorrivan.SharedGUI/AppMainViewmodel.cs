@@ -3,7 +3,7 @@
  * whether the WCF server service answers, and it starts and stops the standalone server process. A
  * derived class calls Init to fix the server executable path and SetInterface to supply the window
  * for wait messages; both must happen before StartWinApp runs, because StartWinApp uses that
- * window from its first line. TestPrinizielleVerfuegbarkeitServerService probes a client with a
+ * window from its first line. TestPrinzipielleVerfuegbarkeitServerService probes a client with a
  * real call, or rebuilds the client when it is faulted. That method and the channel Faulted
  * handler both set WcfServiceAvailable, which together with the registration flag decides
  * IsEditServerConfigPossible.
@@ -413,7 +413,7 @@ namespace Dorrivan.SharedGUI
         /// keep the new instance. Clients in the Opening, Closing or Closed states leave
         /// WcfServiceAvailable unchanged.
         /// </summary>
-        protected void TestPrinizielleVerfuegbarkeitServerService(ref SRefFtpServer.ServerServiceContractClient sscc)
+        protected void TestPrinzipielleVerfuegbarkeitServerService(ref SRefFtpServer.ServerServiceContractClient sscc)
         {
             try
             {
