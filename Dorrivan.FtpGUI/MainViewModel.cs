@@ -1131,7 +1131,7 @@ namespace Dorrivan.FtpGUI
       }
     }
 
-    public new int ShutdownApplication()
+    public int ShutdownApplication()
     {
       try
       {
